@@ -23,7 +23,7 @@ internal enum ClimbGait { Hold, Normal, Fast, Slide }
 // Why engaging takes no hold.
 internal enum ClimbRefusal
 {
-    None, OutOfReach, Unavailable, Building, OwnLadder, Terrain, Actor, Obstacle, Unchecked, NoLanding
+    None, OutOfReach, Unavailable, Building, OwnLadder, Terrain, Actor, Obstacle, Unchecked, NoLanding, HatchClosed, CellarClosed
 }
 
 // Which side of the run the climber is on; the sign flips the outward direction.

@@ -4,56 +4,6 @@ using RenroNor.Ladders;
 
 namespace RenroNor.ConcernedLadders.Domain;
 
-/// <summary>Half width and depth range of a ladder section along its facing.</summary>
-internal readonly struct LadderFootprint
-{
-    internal LadderFootprint(float halfWidth, float back, float front)
-    {
-        HalfWidth = halfWidth;
-        Back = back;
-        Front = front;
-    }
-
-    /// <summary>
-    /// Sections are 0.80 wide. Along the facing they run from 0.08 to 0.24, a depth of 0.16.
-    /// </summary>
-    internal static LadderFootprint Section => new(0.40f, 0.08f, 0.24f);
-
-    internal float HalfWidth { get; }
-    internal float Back { get; }
-    internal float Front { get; }
-    /// <summary>
-    /// Rejects a footprint whose half width is outside (0.05, 1), whose front is not ahead of its
-    /// back, or whose depth is 1 or more.
-    /// </summary>
-    internal bool IsValid => LadderRules.Finite(HalfWidth) && LadderRules.Finite(Back) && LadderRules.Finite(Front) && HalfWidth > 0.05f && HalfWidth < 1f && Front > Back && Front - Back < 1f;
-}
-
-internal readonly struct LadderEdgePlacement
-{
-    internal LadderEdgePlacement(ClimbPoint origin, float facingX, float facingZ, float normalX, float normalZ,
-        ClimbPoint joint, float turnDegrees, bool onFloor)
-    {
-        Origin = origin;
-        FacingX = facingX;
-        FacingZ = facingZ;
-        NormalX = normalX;
-        NormalZ = normalZ;
-        Joint = joint;
-        TurnDegrees = turnDegrees;
-        OnFloor = onFloor;
-    }
-
-    internal ClimbPoint Origin { get; }
-    internal float FacingX { get; }
-    internal float FacingZ { get; }
-    internal float NormalX { get; }
-    internal float NormalZ { get; }
-    internal ClimbPoint Joint { get; }
-    internal float TurnDegrees { get; }
-    internal bool OnFloor { get; }
-}
-
 internal static class LadderEdgeSnap
 {
     internal const float SectionHeight = 2f;

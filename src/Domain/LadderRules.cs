@@ -114,10 +114,3 @@ internal static class LadderRules
         return !owned || !alive || !free || !worldPresent || kinematic || !Finite(drift) || drift > 1.5f;
     }
 }
-
-internal readonly struct LadderSample
-{
-    internal LadderSample(int id, LadderGeometry geometry) { Id = id; Geometry = geometry; }
-    internal int Id { get; }
-    internal LadderGeometry Geometry { get; }
-}

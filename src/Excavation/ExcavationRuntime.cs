@@ -108,11 +108,11 @@ namespace RenroNor.ConcernedLadders.Excavation
         {
             if (!Enabled)
             {
-                return DigText.Refusal(ExcavationCommitRefusal.NotEnabled, ExcavationReadFault.None, default(DigPlan), null);
+                return DigText.Refusal(ExcavationCommitRefusal.Disabled, ExcavationReadFault.None, default(DigPlan), null);
             }
             if (!Available)
             {
-                return DigText.Refusal(ExcavationCommitRefusal.FeatureUnavailable, ExcavationReadFault.None, default(DigPlan), null);
+                return DigText.Refusal(ExcavationCommitRefusal.Unavailable, ExcavationReadFault.None, default(DigPlan), null);
             }
             if (!_shown.Visible || !_shown.HasTarget)
             {
@@ -191,7 +191,7 @@ namespace RenroNor.ConcernedLadders.Excavation
             if (!available)
             {
                 _shown.ShowNoTarget(_session.Size, ExcavationAim.Blocked,
-                    DigText.Refusal(ExcavationCommitRefusal.FeatureUnavailable, ExcavationReadFault.None, default(DigPlan), null),
+                    DigText.Refusal(ExcavationCommitRefusal.Unavailable, ExcavationReadFault.None, default(DigPlan), null),
                     frame, now);
                 return true;
             }
@@ -257,11 +257,11 @@ namespace RenroNor.ConcernedLadders.Excavation
             {
                 if (!Enabled)
                 {
-                    return DigText.Refusal(ExcavationCommitRefusal.NotEnabled, ExcavationReadFault.None, default(DigPlan), null);
+                    return DigText.Refusal(ExcavationCommitRefusal.Disabled, ExcavationReadFault.None, default(DigPlan), null);
                 }
                 if (!Available)
                 {
-                    return DigText.Refusal(ExcavationCommitRefusal.FeatureUnavailable, ExcavationReadFault.None, default(DigPlan), null);
+                    return DigText.Refusal(ExcavationCommitRefusal.Unavailable, ExcavationReadFault.None, default(DigPlan), null);
                 }
                 DigAction action = _session.Primary();
                 // Any press forces the next refresh to read the ground again.
@@ -285,11 +285,11 @@ namespace RenroNor.ConcernedLadders.Excavation
             {
                 if (!Enabled)
                 {
-                    return DigText.Refusal(ExcavationCommitRefusal.NotEnabled, ExcavationReadFault.None, default(DigPlan), null);
+                    return DigText.Refusal(ExcavationCommitRefusal.Disabled, ExcavationReadFault.None, default(DigPlan), null);
                 }
                 if (!Available)
                 {
-                    return DigText.Refusal(ExcavationCommitRefusal.FeatureUnavailable, ExcavationReadFault.None, default(DigPlan), null);
+                    return DigText.Refusal(ExcavationCommitRefusal.Unavailable, ExcavationReadFault.None, default(DigPlan), null);
                 }
                 // Real time, not scaled game time, times the two presses of an armed undo.
                 DigAction action = _session.Secondary(Time.realtimeSinceStartup);
@@ -318,7 +318,7 @@ namespace RenroNor.ConcernedLadders.Excavation
         {
             if (!Available)
             {
-                return DigText.Refusal(ExcavationCommitRefusal.FeatureUnavailable, ExcavationReadFault.None, default(DigPlan), null);
+                return DigText.Refusal(ExcavationCommitRefusal.Unavailable, ExcavationReadFault.None, default(DigPlan), null);
             }
             if (OnLadder())
             {
@@ -450,7 +450,7 @@ namespace RenroNor.ConcernedLadders.Excavation
             // nothing is marked in flight.
             if (op == null || !_inFlight.TryStart(kind, record, Time.time))
             {
-                refused = op == null ? ExcavationCommitRefusal.OperationsNotRegistered : ExcavationCommitRefusal.OperationInFlight;
+                refused = op == null ? ExcavationCommitRefusal.NotRegistered : ExcavationCommitRefusal.Busy;
                 return null;
             }
             var spawned = new List<DigVertex>(record.Vertices.Count);
@@ -535,7 +535,7 @@ namespace RenroNor.ConcernedLadders.Excavation
         {
             if (!Available)
             {
-                return DigText.Refusal(ExcavationCommitRefusal.FeatureUnavailable, ExcavationReadFault.None, default(DigPlan), null);
+                return DigText.Refusal(ExcavationCommitRefusal.Unavailable, ExcavationReadFault.None, default(DigPlan), null);
             }
             if (OnLadder())
             {
@@ -552,12 +552,12 @@ namespace RenroNor.ConcernedLadders.Excavation
             }
             if (!_ops.IsRegistered() || TerrainOp.m_forceDisableTerrainOps)
             {
-                return DigText.Refusal(_ops.IsRegistered() ? ExcavationCommitRefusal.TerrainChangesDisabled : ExcavationCommitRefusal.OperationsNotRegistered,
+                return DigText.Refusal(_ops.IsRegistered() ? ExcavationCommitRefusal.TerrainOpsDisabled : ExcavationCommitRefusal.NotRegistered,
                     ExcavationReadFault.None, default(DigPlan), null);
             }
             if (!Equipped(player, shovel) || !Ready(player))
             {
-                return DigText.Refusal(ExcavationCommitRefusal.WrongHand, ExcavationReadFault.None, default(DigPlan), null);
+                return DigText.Refusal(ExcavationCommitRefusal.NoShovel, ExcavationReadFault.None, default(DigPlan), null);
             }
 
             ExcavationReadFault fault = _reader.Read(_check, record.Footprint);
@@ -586,11 +586,11 @@ namespace RenroNor.ConcernedLadders.Excavation
             }
             if (!ExcavationWorldChecks.WardAllows(record.Footprint, datum))
             {
-                return DigText.Refusal(ExcavationCommitRefusal.OutsideBuildZone, ExcavationReadFault.None, default(DigPlan), null);
+                return DigText.Refusal(ExcavationCommitRefusal.Protected, ExcavationReadFault.None, default(DigPlan), null);
             }
             if (_world.InNoBuildArea(record.Footprint, datum))
             {
-                return DigText.Refusal(ExcavationCommitRefusal.NoBuild, ExcavationReadFault.None, default(DigPlan), null);
+                return DigText.Refusal(ExcavationCommitRefusal.NoBuildArea, ExcavationReadFault.None, default(DigPlan), null);
             }
 
             int pieces = _world.Survey(record.Footprint, lowest, datum, _pick, _remove, _fills,
@@ -788,7 +788,7 @@ namespace RenroNor.ConcernedLadders.Excavation
                         ? DigPlanner.Progress(record, Read(_check))
                         : DigUndo.Progress(record, Read(_check));
                 ExcavationOutcome outcome = _inFlight.Observe(fault, progress, now);
-                if (outcome == ExcavationOutcome.Pending)
+                if (outcome == ExcavationOutcome.Waiting)
                 {
                     return;
                 }

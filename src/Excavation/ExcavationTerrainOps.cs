@@ -43,7 +43,7 @@ namespace RenroNor.ConcernedLadders.Excavation
 
         internal TerrainOp For(DigFlightKind kind)
         {
-            return kind == DigFlightKind.Lower ? _lower : _raise;
+            return kind == DigFlightKind.Dig ? _lower : _raise;
         }
 
         // The operation's center for a target height.
@@ -52,7 +52,7 @@ namespace RenroNor.ConcernedLadders.Excavation
             // The center sits one Step away against the delta, so center plus delta lands on the
             // target. Lower to 10 gives a center of 18 (18 - 8 = 10); raise to 10 gives 2 (2 + 8 =
             // 10).
-            return kind == DigFlightKind.Lower ? target + Step : target - Step;
+            return kind == DigFlightKind.Dig ? target + Step : target - Step;
         }
 
         internal bool IsRegistered()

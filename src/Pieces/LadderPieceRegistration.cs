@@ -292,7 +292,7 @@ internal sealed class LadderPieceRegistration : IDisposable
             material.color *= new Color(tint.r * shade, tint.g * shade, tint.b * shade, 1f);
         // Plain boxes are used only when both the rail and the rung profile are square. Any other
         // combination is extruded.
-        if (style.RailProfile == LadderProfile.Square && style.RungProfile == LadderProfile.Square)
+        if (style.RailProfile == LadderProfile.Box && style.RungProfile == LadderProfile.Box)
         {
             // Square profiles: two rails and six rungs as plain boxes.
             Box(holder.transform, "left_rail", new Vector3(-style.RailCentre, 1f, 0.16f),

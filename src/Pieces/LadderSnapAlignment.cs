@@ -330,7 +330,7 @@ namespace RenroNor.ConcernedLadders.Pieces
                 LadderSnap.Extend extend = mode == LadderSnapMode.Top
                     ? LadderSnap.Extend.Above : mode == LadderSnapMode.Bottom
                     ? LadderSnap.Extend.Below
-                    : LadderSnap.Extend.Auto;
+                    : LadderSnap.Extend.Nearest;
                 if (!LadderSnap.TryExtendColumn(aimed.point.y, column.Bottom, column.Top, extend,
                     StandsOnSomething(LadderSegment.Vector(column.Bottom)), out ClimbPoint stacked, out bool upward))
                 {
@@ -354,15 +354,15 @@ namespace RenroNor.ConcernedLadders.Pieces
                 && (mode == LadderSnapMode.Top || RoomBelowHatch(hit.transform)))
             {
                 Transform hatch = hit.transform;
-                LadderEdgePlacement placement = HatchLadder.Anchor;
+                LadderEdgePlacement anchor = HatchLadder.Anchor;
                 if (!LadderSnap.WithinPlacementReach(eye,
-                    LadderSegment.Point(hatch.TransformPoint(LadderSegment.Vector(placement.Joint))), reach))
+                    LadderSegment.Point(hatch.TransformPoint(LadderSegment.Vector(anchor.Joint))), reach))
                 {
                     _refused = player;
                     Decide("refused: " + hit.name + " hatch out of reach");
                     return false;
                 }
-                Vector3 facing = hatch.TransformDirection(new Vector3(placement.FacingX, 0f, placement.FacingZ));
+                Vector3 facing = hatch.TransformDirection(new Vector3(anchor.FacingX, 0f, anchor.FacingZ));
                 facing.y = 0f;
                 // A facing with no horizontal length, under 0.01 m, cannot give a rotation; a
                 // hatch then falls back to native placement.
@@ -372,7 +372,7 @@ namespace RenroNor.ConcernedLadders.Pieces
                 }
                 Decide(mode + " in the hatch of " + hit.name);
                 return Place(ghost, Quaternion.LookRotation(facing.normalized, Vector3.up),
-                    hatch.TransformPoint(LadderSegment.Vector(placement.Origin)), out aligned);
+                    hatch.TransformPoint(LadderSegment.Vector(anchor.Origin)), out aligned);
             }
 
             CellarLeaves leaves = CellarLeaves.Any ? hit.GetComponent<CellarLeaves>() : null;
@@ -388,15 +388,15 @@ namespace RenroNor.ConcernedLadders.Pieces
                     Decide("refused: " + mode + " on the cellar door " + hit.name);
                     return false;
                 }
-                LadderEdgePlacement placement = CellarLadder.Anchor;
+                LadderEdgePlacement anchor = CellarLadder.Anchor;
                 if (!LadderSnap.WithinPlacementReach(eye,
-                    LadderSegment.Point(cover.TransformPoint(LadderSegment.Vector(placement.Joint))), reach))
+                    LadderSegment.Point(cover.TransformPoint(LadderSegment.Vector(anchor.Joint))), reach))
                 {
                     _refused = player;
                     Decide("refused: " + hit.name + " cellar door out of reach");
                     return false;
                 }
-                Vector3 facing = cover.TransformDirection(new Vector3(placement.FacingX, 0f, placement.FacingZ));
+                Vector3 facing = cover.TransformDirection(new Vector3(anchor.FacingX, 0f, anchor.FacingZ));
                 facing.y = 0f;
                 if (facing.sqrMagnitude < 0.0001f)
                 {
@@ -407,7 +407,7 @@ namespace RenroNor.ConcernedLadders.Pieces
                 }
                 Decide(mode + " in the cellar door " + hit.name);
                 return Place(ghost, Quaternion.LookRotation(facing.normalized, Vector3.up),
-                    cover.TransformPoint(LadderSegment.Vector(placement.Origin)), out aligned);
+                    cover.TransformPoint(LadderSegment.Vector(anchor.Origin)), out aligned);
             }
 
             // Snap candidates are collected in the target's local frame and compared there.

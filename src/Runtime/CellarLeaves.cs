@@ -137,11 +137,11 @@ namespace RenroNor.ConcernedLadders.Runtime
             CellarLeaves leaves = collider != null ? collider.GetComponentInParent<CellarLeaves>() : null;
             if (leaves == null) return true;
             // An unsettled hinge means the find cannot be owned; old behaviour then.
-            HatchPart part = leaves._leftPart == null || leaves._rightPart == null ? HatchPart.Default
+            HatchPart part = leaves._leftPart == null || leaves._rightPart == null ? HatchPart.None
                 : collider.transform.IsChildOf(leaves._leftPart) || collider.transform.IsChildOf(leaves._rightPart)
-                    ? HatchPart.Leaf : HatchPart.Glass;
+                    ? HatchPart.Lid : HatchPart.Frame;
             // Landing is consulted only for a leaf.
-            return HatchLadder.IsLandingSurface(part, part == HatchPart.Leaf && leaves.Landing);
+            return HatchLadder.IsLandingSurface(part, part == HatchPart.Lid && leaves.Landing);
         }
 
         public float SwingSeconds = 0.5f;

@@ -1332,11 +1332,11 @@ namespace RenroNor.ConcernedLadders.Runtime
                 {
                     case Mode.Mounting:
                         motion = _mountAirborne ? PresentedMotion.AirCatch
-                            : _mountFromTop ? PresentedMotion.EnterTop : PresentedMotion.EnterBottom;
+                            : _mountFromTop ? PresentedMotion.TopEntry : PresentedMotion.GroundMount;
                         break;
                     case Mode.Exiting:
-                        motion = _exitIsTop ? PresentedMotion.ExitTop
-                            : _exitIsBottom ? PresentedMotion.ExitBottom : PresentedMotion.ExitSide;
+                        motion = _exitIsTop ? PresentedMotion.TopFinish
+                            : _exitIsBottom ? PresentedMotion.BottomStepOff : PresentedMotion.StepOff;
                         break;
                     default:
                         switch (_gait)

@@ -212,10 +212,10 @@ namespace RenroNor.ConcernedLadders.Runtime
         {
             var lid = collider != null ? collider.GetComponentInParent<TrapdoorLid>() : null;
             if (lid == null) return true;
-            // Without a hinge the whole piece counts as Shell. Colliders under the hinge are Lid;
-            // the rest are Surface.
-            int part = lid._hingePart == null ? (int)HatchPart.Shell :
-                collider.transform.IsChildOf(lid._hingePart) ? (int)HatchPart.Lid : (int)HatchPart.Surface;
+            // Without a hinge the whole piece counts as None. Colliders under the hinge are Lid;
+            // the rest are Frame.
+            int part = lid._hingePart == null ? (int)HatchPart.None :
+                collider.transform.IsChildOf(lid._hingePart) ? (int)HatchPart.Lid : (int)HatchPart.Frame;
             bool lidOnPointRail = part == (int)HatchPart.Lid && lid.Landing;
             return HatchLadder.IsLandingSurface((HatchPart)part, lidOnPointRail);
         }

@@ -42,9 +42,9 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
             float floorTop = CellarGeometry.TopAt(apertureZ);
             // low and high may come in either order. The span crosses when it overlaps the band
             // from FrameBottomY to the slope top, with each end of the band shrunk by
-            // HullTolerance.
-            return System.Math.Min(low, high) < floorTop - HatchProfile.HullTolerance &&
-                System.Math.Max(low, high) > CellarGeometry.FrameBottomY + HatchProfile.HullTolerance;
+            // ContactSlack.
+            return System.Math.Min(low, high) < floorTop - HatchLadder.ContactSlack &&
+                System.Math.Max(low, high) > CellarGeometry.FrameBottomY + HatchLadder.ContactSlack;
         }
 
         /// <summary>

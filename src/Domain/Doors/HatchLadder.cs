@@ -10,9 +10,13 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
         internal const float RoomProbeBelowFrame = 0.05f;
         internal const float RoomProbeDepth = 1.8f;
         internal const float ContactSlack = 0.02f;
+        // The runtime's default lifts, for a step that needs no panel lift: a clear lift of at
+        // least Lift, then the comfortable one.
+        internal const float Lift = 0.06f;
+        internal const float ComfortLift = 0.3f;
 
         // Whether this snap mode uses the hatch's anchor.
-        internal static bool UsesAnchor(LadderSnapMode mode) { return mode == LadderSnapMode.Base || mode == LadderSnapMode.Top; }
+        internal static bool UsesAnchor(LadderSnapMode mode) { return mode == LadderSnapMode.Auto || mode == LadderSnapMode.Top; }
 
         // Where the ladder meets the frame: the front edge of the opening, on the plane.
         internal static ClimbPoint AnchorJoint
