@@ -35,9 +35,9 @@ namespace Jotunn.Managers
             };
             _skills[type] = def;
             Skills.s_registered.Add(def);
-            // The game names a skill by the token skill_<type>; it points at the mod's own name.
+            // Skills are shown by the token $skill_<type>, the game's naming; it reads as the mod's name.
             if (config.Name != null)
-                Localization.instance.AddWord("skill_" + ((int)type).ToString(System.Globalization.CultureInfo.InvariantCulture), Localization.instance.Localize(config.Name));
+                Localization.instance.AddWord("skill_" + (int)type, Localization.instance.Localize(config.Name));
             return type;
         }
 
