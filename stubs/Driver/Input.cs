@@ -19,8 +19,13 @@ namespace StandIn
         /// <summary>Walk input kept until changed: right and forward in -1..1, relative to the look direction.</summary>
         public static void Move(float right, float forward) => ZInput.s_move = new Vector3(right, 0f, forward);
         public static void Gamepad(bool active, bool nonClassic = false) { ZInput.s_gamepad = active; ZInput.s_nonClassic = nonClassic; }
-        /// <summary>Releases every button, stops walking, drops pending presses.</summary>
-        public static void Reset() => ZInput.Reset();
+        /// <summary>Releases every button, stops walking, drops pending presses, closes every window.</summary>
+        public static void Reset()
+        {
+            ZInput.Reset();
+            foreach (string window in new[] { "inventory", "menu", "map", "console", "textinput", "store", "pieceselection", "radial", "freefly", "chat" })
+                ShowUi(window, false);
+        }
 
         /// <summary>Looks along a direction; the camera follows at once.</summary>
         public static void Look(Vector3 direction)

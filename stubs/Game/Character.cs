@@ -53,17 +53,8 @@ public class Character : MonoBehaviour
     {
         float dt = Time.fixedDeltaTime;
         if (Time.time - _lastStaminaUse > m_staminaRegenDelay)
-            _stamina = Mathf.Min(m_maxStamina, _stamina + m_staminaRegen * dt * Game.m_staminaRate);
+            _stamina = Mathf.Min(m_maxStamina, _stamina + m_staminaRegen * dt);
         UpdateMotion(dt);
-        ZSyncAnimation zanim = _zanim != null ? _zanim : _zanim = GetComponent<ZSyncAnimation>();
-        if (zanim != null)
-        {
-            Vector3 local = transform.InverseTransformDirection(m_currentVel);
-            zanim.SetFloat(ZSyncAnimation.GetHash("forward_speed"), local.z);
-            zanim.SetFloat(ZSyncAnimation.GetHash("sideway_speed"), local.x);
-            zanim.SetBool(ZSyncAnimation.GetHash("onGround"), IsOnGround());
-            zanim.SetBool(ZSyncAnimation.GetHash("inWater"), IsSwimming());
-        }
     }
 
     /// <summary>One physics step of walking and falling.</summary>
@@ -121,6 +112,15 @@ public class Character : MonoBehaviour
         // A placed body is left where it was put by the engine's step; the velocity carries on.
         body.position = pos;
         body.linearVelocity = new Vector3(flat.x, vel.y, flat.z);
+        // The animator follows the walk (the game syncs these to other peers).
+        ZSyncAnimation zanim = _zanim != null ? _zanim : _zanim = GetComponent<ZSyncAnimation>();
+        if (zanim == null) return;
+        Vector3 local = transform.InverseTransformDirection(flat);
+        zanim.SetFloat(ZSyncAnimation.GetHash("forward_speed"), local.z);
+        zanim.SetFloat(ZSyncAnimation.GetHash("sideway_speed"), local.x);
+        zanim.SetBool(ZSyncAnimation.GetHash("onGround"), grounded);
+        zanim.SetBool(ZSyncAnimation.GetHash("falling"), !grounded && vel.y < 0f);
+        zanim.SetBool(ZSyncAnimation.GetHash("inWater"), IsSwimming());
     }
 
     /// <summary>How far the capsule may go along a horizontal move: up to a wall (its normal out), then along it.</summary>

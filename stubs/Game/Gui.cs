@@ -17,6 +17,7 @@ public class Terminal : MonoBehaviour
     /// <summary>Registers a command by name (Jotunn's CommandManager feeds this).</summary>
     internal static void AddCommand(string name, string help, Action<string[]> run) => _commands[name] = (help, run);
     internal static void RemoveCommand(string name) => _commands.Remove(name);
+    protected static void ClearCommands() => _commands.Clear();
 
     /// <summary>Runs one typed line; an unknown name is reported, as the game's console does.</summary>
     internal void TryRunCommand(string line)
@@ -41,7 +42,9 @@ public class Console : Terminal
 {
     public static Console instance;
     internal static bool s_visible;
-    private void Awake() { instance = this; }
+
+    /// <summary>A new console (a new world) knows no mod commands until Jotunn registers them.</summary>
+    private void Awake() { instance = this; ClearCommands(); }
     private void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => s_visible;
 }
@@ -93,7 +96,6 @@ public class MessageHud : MonoBehaviour
     {
         if (string.IsNullOrEmpty(text)) return;
         if (localize) text = Localization.instance.Localize(text);
-        if (amount > 0) text += " x" + amount;
         _shown.Add((type, text));
         if (type == MessageType.Center && m_messageText != null) m_messageText.text = text;
     }

@@ -7,7 +7,7 @@ using UnityEngine;
 /// <summary>A character's skill levels, one Skill per type, created on first use.</summary>
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None = 0, Jump = 100, Run = 102, Swim = 103, All = 999 }
+    public enum SkillType { None = 0, Jump = 100 }
 
     /// <summary>What a skill is: its type, description, icon and how fast it grows.</summary>
     public class SkillDef

@@ -30,7 +30,12 @@ public class ZInput
     internal static void Press(string name) { Sync(); _pending.Add(name); }
     internal static void Hold(string name, bool held) { if (held) _held.Add(name); else _held.Remove(name); }
     internal static void Scroll(float amount) { Sync(); _pendingScroll += amount; }
-    internal static void Reset() { _held.Clear(); _down.Clear(); _pending.Clear(); _scroll = _pendingScroll = 0f; s_move = Vector3.zero; }
+    internal static void Reset()
+    {
+        _held.Clear(); _down.Clear(); _pending.Clear();
+        _scroll = _pendingScroll = 0f; _frame = int.MinValue;
+        s_move = Vector3.zero; s_gamepad = s_nonClassic = false;
+    }
 
     public static bool GetButton(string name) { Sync(); return _held.Contains(name) || _down.Contains(name); }
     public static bool GetButtonDown(string name) { Sync(); return _down.Contains(name); }
