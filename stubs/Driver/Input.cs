@@ -113,5 +113,23 @@ namespace StandIn
         public static GameObject Hovered => Player.m_localPlayer?.GetHoverObject();
         public static float Health => Player.m_localPlayer != null ? Player.m_localPlayer._hp : 0f;
         public static float AnimFloat(string name) => Player.m_localPlayer?.GetComponent<ZSyncAnimation>()?.GetFloat(name) ?? 0f;
+        public static bool AnimBool(string name) => Player.m_localPlayer?.GetComponent<ZSyncAnimation>()?.GetBool(name) ?? false;
+        /// <summary>The lines drawn now (enabled line renderers of active objects), each as its points.</summary>
+        public static List<Vector3[]> Lines
+        {
+            get
+            {
+                var lines = new List<Vector3[]>();
+                foreach (GameObject go in UnityEngine.Scene.Objects)
+                    foreach (LineRenderer line in go != null && go.activeInHierarchy ? go.GetComponents<LineRenderer>() : new LineRenderer[0])
+                        if (line.enabled)
+                        {
+                            var points = new Vector3[line.positionCount];
+                            for (int i = 0; i < points.Length; i++) points[i] = line.GetPosition(i);
+                            lines.Add(points);
+                        }
+                return lines;
+            }
+        }
     }
 }

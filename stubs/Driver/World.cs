@@ -265,6 +265,17 @@ namespace StandIn
             Piece("Piece_flametal_beam", "blackforge", iron, 2000f, new[] { "flametalbeam_mat" }, ("FlametalNew", 2));
             Piece("piece_dvergr_pole", "blackforge", hard, 1000f, new[] { "DvergrTownPieces_Mat" }, ("YggdrasilWood", 2), ("Copper", 1));
             Piece("wood_pole_log", "piece_workbench", wood, 200f, new[] { "logwall" }, ("RoundLog", 2));
+            // A 2 x 2 m floor: its top at the pivot, 0.2 m thick, snap points at the top's four corners.
+            GameObject floor = Piece("wood_floor", "piece_workbench", wood, 300f, new[] { "woodfloor" }, ("Wood", 2)).gameObject;
+            BoxCollider slab = floor.GetComponent<BoxCollider>();
+            slab.center = new Vector3(0f, -0.1f, 0f);
+            slab.size = new Vector3(2f, 0.2f, 2f);
+            foreach (var (x, z) in new[] { (-1f, -1f), (1f, -1f), (-1f, 1f), (1f, 1f) })
+            {
+                var corner = new GameObject("_snappoint") { tag = "snappoint" };
+                corner.transform.SetParent(floor.transform, false);
+                corner.transform.localPosition = new Vector3(x, 0f, z);
+            }
 
             // The mud pile: a rock-like Destructible drawn with mud, whose hit and destroy effects the earth fill copies.
             GameObject mud = Prefab("mudpile");
@@ -316,7 +327,7 @@ namespace StandIn
         }
 
         /// <summary>
-        /// The local player standing at the origin: body (Rigidbody, capsule), eye, skills, animation
+        /// The local player standing at the origin looking at the ground ahead: body (Rigidbody, capsule), its ZNetView, eye, skills, animation
         /// parameters, a humanoid rig in a standing pose with its animation-event receiver, a hammer in
         /// the inventory and full stamina.
         /// </summary>
@@ -330,6 +341,7 @@ namespace StandIn
             capsule.radius = 0.4f;
             capsule.height = 1.85f;
             capsule.center = new Vector3(0f, 0.925f, 0f);
+            go.AddComponent<ZNetView>();
             go.AddComponent<Skills>();
             go.AddComponent<ZSyncAnimation>();
             Player player = go.AddComponent<Player>();
@@ -338,6 +350,8 @@ namespace StandIn
             eye.transform.SetParent(go.transform, false);
             eye.transform.localPosition = new Vector3(0f, 1.6f, 0f);
             player.m_eye = eye.transform;
+            // A standing player looks at the ground 3 m ahead, so the camera's ray meets the terrain.
+            player._lookDir = new Vector3(0f, -1.6f, 3f).normalized;
 
             var visual = new GameObject("Visual");
             visual.transform.SetParent(go.transform, false);

@@ -156,7 +156,7 @@ public class Player : Humanoid
     }
 
     /// <summary>Place mode: the wheel turns the ghost, the ghost follows the aim, attack places
-    /// a copy of the piece where the ghost stands, secondary attack removes the hovered piece.</summary>
+    /// a copy of the piece where the ghost stands, secondary attack removes the hovered piece and drops its refund.</summary>
     private void UpdatePlacement(bool take)
     {
         if (!InPlaceMode())
@@ -180,10 +180,20 @@ public class Player : Humanoid
             Piece piece = hit.collider.GetComponentInParent<Piece>();
             if (piece != null && piece.m_canBeRemoved && PrivateArea.CheckAccess(piece.transform.position, 0f, true, false))
             {
+                DropResources(piece);
                 if (ZNetScene.instance != null && piece.GetComponent<ZNetView>() != null) ZNetScene.instance.Destroy(piece.gameObject);
                 else Destroy(piece.gameObject);
             }
         }
+    }
+
+    /// <summary>Removing a piece gives back the recoverable lines of its cost, dropped where it stood.</summary>
+    private static void DropResources(Piece piece)
+    {
+        foreach (Piece.Requirement line in piece.m_resources)
+            if (line != null && line.m_resItem != null && line.m_recover && line.m_amount > 0)
+                Instantiate(line.m_resItem.gameObject, piece.transform.position + Vector3.up * 0.5f, Quaternion.identity)
+                    .GetComponent<ItemDrop>().m_itemData.m_stack = line.m_amount;
     }
 
     /// <summary>Moves the ghost of the selected piece to the aimed point, turned by the wheel,
