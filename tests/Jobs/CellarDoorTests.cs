@@ -1,60 +1,107 @@
 using System.IO;
-using System.Linq;
 using StandIn;
 using UnityEngine;
+using static RenroNor.ConcernedLadders.Tests.Jobs.TrapdoorTests;
 
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
+/// <summary>J9: the cellar doors on the hammer, both leaves on Use and in the way of things, and a ladder hung inside one.</summary>
 public sealed class CellarDoorTests : IDisposable
 {
+    const float G = World.Ground;
+    const string Left = "slope/hinge_left", Right = "slope/hinge_right";
     readonly string _root = Directory.CreateTempSubdirectory("cb-cellar-").FullName;
-    static void Log(string s) => File.AppendAllText("/tmp/scratch/cellar.txt", s + "\n");
-    public void Dispose() { World.Quit(); Directory.Delete(_root, true); }
+
+    public void Dispose()
+    {
+        World.Quit();
+        Directory.Delete(_root, true);
+    }
+
+    static void AssertLeaves(GameObject door, float angle)
+    {
+        Assert.Equal(angle, Angle(door, Left), 0.01f);
+        Assert.Equal(angle, Angle(door, Right), 0.01f);
+    }
+
+    [Fact]
+    public void J9_NineCellarDoorsOnTheHammer() => AssertNinePieces(_root, "tcc_cellardoor_", "Cellar Door");
+
+    [Fact]
+    public void J9_UseOpensAndShutsBothLeavesTogetherAsTheZdoSays()
+    {
+        GameObject door = Build(_root, "tcc_cellardoor_wood");
+        Use(FrontEdge(door));
+        Assert.NotEqual(0, State(door));
+        AssertLeaves(door, 90f);
+        Use(FrontEdge(door));
+        Assert.Equal(0, State(door));
+        AssertLeaves(door, 0f);
+        door.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_state, -1);
+        World.Step(60);
+        AssertLeaves(door, 90f);
+    }
 
     [Theory]
-    [InlineData(true, -1)]
-    [InlineData(false, -1)]
-    [InlineData(true, 1)]
-    [InlineData(true, 0)]
-    public void Scratch(bool open, int snap)
+    [InlineData("player")]
+    [InlineData("creature")]
+    [InlineData("item")]
+    [InlineData("cart")]
+    [InlineData("piece")]
+    public void J9_LeavesWaitWhileSomethingIsInTheirSweep(string kind)
     {
-        Log("---- open " + open + " snap " + snap);
-        var log = new System.Collections.Generic.List<string>();
-        BepInEx.Logging.ManualLogSource.LineWritten += log.Add;
-        World.Build(_root);
-        World.Load<Plugin>();
-        float g = World.Ground;
-        GameObject placed = UnityEngine.Object.Instantiate(World.Scene.GetPrefab("tcc_cellardoor_wood"), new Vector3(0f, g + 2f, 3f), Quaternion.identity);
-        foreach (var (x, z) in new[] { (0f, 1f), (0f, 5f), (-2f, 3f), (2f, 3f), (-2f, 1f), (2f, 1f), (-2f, 5f), (2f, 5f) })
-            UnityEngine.Object.Instantiate(World.Scene.GetPrefab("wood_floor"), new Vector3(x, g + 2f, z), Quaternion.identity);
-        World.Step(2);
-        Player p = World.Player;
-        p.transform.position = new Vector3(0f, g + 2f, 0.6f);
+        GameObject door = Build(_root, "tcc_cellardoor_wood");
+        Player player = World.Player;
+        // On the shut cover, off the seam between the leaves.
+        Vector3 on = new Vector3(0.3f, G + 3.2f, 3f);
+        GameObject thing = kind switch
+        {
+            "player" => player.gameObject,
+            "piece" => UnityEngine.Object.Instantiate(World.Scene.GetPrefab("woodwall"), on, Quaternion.identity),
+            _ => new GameObject(kind) { layer = LayerMask.NameToLayer(kind == "creature" ? "character" : kind == "cart" ? "vehicle" : "item") },
+        };
+        if (thing.GetComponent<Collider>() == null) thing.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.5f, 0.5f);
+        thing.transform.position = on;
         World.Step(5);
-        var ladder = World.Scene.GetPrefab("tcc_ladder_wood");
-        for (int i = 0; i < ladder.transform.childCount; i++) if (ladder.transform.GetChild(i).gameObject.tag == "snappoint") Log("snap " + ladder.transform.GetChild(i).name + " " + ladder.transform.GetChild(i).localPosition);
-        Input.Equip(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData);
-        Input.SelectPiece("tcc_ladder_wood");
-        Input.SelectSnapPoint(snap);
-        Input.Aim(new Vector3(0.3f, g + 2.2f, 2.1f));
-        World.Step(2);
-        Log("ghost " + Screen.Ghost?.transform.position + " valid " + Screen.GhostShownValid + " hover " + Screen.Hovered?.name);
-        Input.Press("Attack"); World.Step(2);
-        Input.SetBuildMode(false);
-        Input.Equip(null);
-        World.Step(2);
-        if (open) { Input.Press("Use"); World.Step(60); }
-        Log("leaves " + placed.transform.Find("slope/hinge_left").localRotation.eulerAngles + " state " + placed.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state));
-        p.transform.position = new Vector3(0f, g, 2.8f);
-        World.Step(5);
-        Input.Aim(new Vector3(0f, g + 1.6f, 2.2f)); World.Step(2);
-        Log("hover " + Screen.Hovered?.name + " " + Screen.Hovered?.GetComponentInParent<Hoverable>()?.GetHoverText());
-        Input.Press("Use"); World.Step(20);
-        Log("mounted " + p.transform.position);
-        Input.Move(0f, 1f);
-        for (int i = 0; i < 8; i++) { World.Step(10); Log("t " + p.transform.position); }
-        foreach (var m in Screen.Messages) Log("msg " + m.Text);
-        foreach (var l in log.Where(l => !l.Contains("egistered"))) Log(l);
-        foreach (var e in Frames.Errors) Log(e.ToString());
+        Use(FrontEdge(door));
+
+        Assert.NotEqual(0, State(door));
+        Assert.InRange(Angle(door, Left), 0f, 45f);
+        Assert.Equal(Angle(door, Left), Angle(door, Right), 0.01f);
+        if (kind == "player") player.transform.position = new Vector3(0f, G + 2f, 0.6f);
+        else UnityEngine.Object.Destroy(thing);
+        World.Step(60);
+        AssertLeaves(door, 90f);
+    }
+
+    /// <summary>Snap point -1 is automatic; the ladder's snap points are bottom (0), top (1), left, right.</summary>
+    [Theory]
+    [InlineData(-1, true)]
+    [InlineData(1, true)]
+    [InlineData(-1, false)]
+    public void J9_ALadderInAutoOrTopHangsInsideAndClimbsThroughOnlyWhileBothLeavesAreOpen(int snapPoint, bool open)
+    {
+        GameObject door = Build(_root, "tcc_cellardoor_wood");
+        var (valid, at) = HangLadder(door, snapPoint);
+        Assert.True(valid);
+        Assert.Equal(0f, Vector3.Distance(new Vector3(0f, G, 2.08f), at), 3);
+        if (open) Use(FrontEdge(door));
+
+        Vector3 end = ClimbFromBelow();
+
+        Assert.Equal(open, OnFloorInFront(end));
+        Assert.Equal(!open, Told("The cellar door is not open. Open it from the ladder, or climb down."));
+    }
+
+    [Theory]
+    [InlineData(0, 2f)]
+    [InlineData(-1, 1f)]
+    public void J9_NoLadderStandsOnACellarDoor(int snapPoint, float height)
+    {
+        // Bottom mode, or Auto over a door with the ground 1 m under it: refused, nothing placed.
+        GameObject door = Build(_root, "tcc_cellardoor_wood", height);
+        int placed = World.Scene.NrOfInstances();
+        Assert.False(HangLadder(door, snapPoint).Valid);
+        Assert.Equal(placed, World.Scene.NrOfInstances());
     }
 }

@@ -10,7 +10,7 @@ public sealed class TrapdoorTests : IDisposable
 {
     const float G = World.Ground;
     /// <summary>A point on the top of the door's front edge (its frame), seen from the floor in front.</summary>
-    internal static readonly Vector3 FrontEdge = new Vector3(0.3f, G + 2.05f, 2.1f);
+    internal static Vector3 FrontEdge(GameObject door) => door.transform.TransformPoint(new Vector3(0.3f, 0.05f, -0.9f));
     /// <summary>Each door family: prefab suffix, English name, station, cost.</summary>
     static readonly (string Suffix, string English, string Station, string Cost)[] Families =
     {
@@ -34,12 +34,9 @@ public sealed class TrapdoorTests : IDisposable
     {
         World.Build(root);
         World.Load<Plugin>();
-        string[] pieces = World.Hammer.m_pieces.Where(go => go.name.StartsWith(prefix)).Select(go =>
-        {
-            Piece piece = go.GetComponent<Piece>();
-            return go.name + ": " + Localization.instance.Localize(piece.m_name) + " at " + piece.m_craftingStation.name + ", "
-                   + string.Join(", ", piece.m_resources.Select(line => line.m_resItem.name + " " + line.m_amount));
-        }).ToArray();
+        string[] pieces = World.Hammer.GetPiecesInCategory(Piece.PieceCategory.Building).Where(piece => piece.name.StartsWith(prefix))
+            .Select(piece => piece.name + ": " + Localization.instance.Localize(piece.m_name) + " at " + piece.m_craftingStation.name + ", "
+                             + string.Join(", ", piece.m_resources.Select(line => line.m_resItem.name + " " + line.m_amount))).ToArray();
         Assert.Equal(Families.Select(f => prefix + f.Suffix + ": " + f.English + " " + kind + " at " + f.Station + ", " + f.Cost), pieces);
     }
 
@@ -74,12 +71,12 @@ public sealed class TrapdoorTests : IDisposable
 
     /// <summary>With the hammer, places a wood ladder aimed at the door's front edge on a snap point (-1: automatic);
     /// returns whether the ghost was shown valid and where it stood.</summary>
-    internal static (bool Valid, Vector3 At) HangLadder(int snapPoint = -1)
+    internal static (bool Valid, Vector3 At) HangLadder(GameObject door, int snapPoint = -1)
     {
         Input.Equip(ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone());
         Assert.True(Input.SelectPiece("tcc_ladder_wood"));
         Input.SelectSnapPoint(snapPoint);
-        Input.Aim(FrontEdge);
+        Input.Aim(FrontEdge(door));
         World.Step(2);
         var ghost = (Screen.GhostShownValid, Screen.Ghost.transform.position);
         Input.Press("Attack");
@@ -88,18 +85,22 @@ public sealed class TrapdoorTests : IDisposable
         return ghost;
     }
 
-    /// <summary>From the ground under the opening, mounts the ladder, climbs for two seconds and lets go; returns where the player ends.</summary>
+    /// <summary>From the ground under the opening, mounts the ladder and climbs until out on the floor in front, or for
+    /// three seconds; returns where the player ends.</summary>
     internal static Vector3 ClimbFromBelow()
     {
-        World.Player.transform.position = new Vector3(0f, G, 2.8f);
+        Transform player = World.Player.transform;
+        player.position = new Vector3(0f, G, 2.8f);
         World.Step(5);
         Use(new Vector3(0f, G + 1.6f, 2.2f));
         Input.Move(0f, 1f);
-        World.Step(100);
+        for (int i = 0; i < 150 && !OnFloorInFront(player.position); i++) World.Step();
         Input.Move(0f, 0f);
         World.Step(20);
-        return World.Player.transform.position;
+        return player.position;
     }
+
+    internal static bool OnFloorInFront(Vector3 at) => at.y > G + 1.9f && at.z < 2f;
 
     internal static bool Told(string text) => Screen.Messages.Any(message => message.Text == text);
 
@@ -110,10 +111,10 @@ public sealed class TrapdoorTests : IDisposable
     public void J8_UseOpensAndShutsTheLidAsItsZdoSaysAndAPlayerInTheSwingHoldsIt()
     {
         GameObject hatch = Build(_root, "tcc_trapdoor_wood");
-        Use(FrontEdge);
+        Use(FrontEdge(hatch));
         Assert.NotEqual(0, State(hatch));
         Assert.Equal(90f, Angle(hatch, "lid_hinge"), 0.01f);
-        Use(FrontEdge);
+        Use(FrontEdge(hatch));
         Assert.Equal(0, State(hatch));
         Assert.Equal(0f, Angle(hatch, "lid_hinge"), 0.01f);
         // The lid follows its ZDO, whoever writes it.
@@ -126,7 +127,7 @@ public sealed class TrapdoorTests : IDisposable
         // Standing on the shut lid, the player keeps it from swinging up into them until they step off.
         World.Player.transform.position = new Vector3(0.3f, G + 2.1f, 3f);
         World.Step(5);
-        Use(FrontEdge);
+        Use(FrontEdge(hatch));
         Assert.NotEqual(0, State(hatch));
         Assert.InRange(Angle(hatch, "lid_hinge"), 0f, 5f);
         World.Player.transform.position = new Vector3(0f, G + 2f, 0.6f);
@@ -140,15 +141,15 @@ public sealed class TrapdoorTests : IDisposable
     public void J8_ALadderHangsInTheHatchAndClimbsThroughOnlyWhileItIsOpen(bool open)
     {
         GameObject hatch = Build(_root, "tcc_trapdoor_wood");
-        var (valid, at) = HangLadder();
+        var (valid, at) = HangLadder(hatch);
         Assert.True(valid);
         Assert.Equal(0f, Vector3.Distance(new Vector3(0f, G, 2.13f), at), 3);
-        if (open) Use(FrontEdge);
+        if (open) Use(FrontEdge(hatch));
 
         Vector3 end = ClimbFromBelow();
 
         // Open: up through the opening and off onto the floor in front. Shut: held under the lid, and told why.
-        Assert.Equal(open, end.y > G + 1.9f && end.z < 2f);
+        Assert.Equal(open, OnFloorInFront(end));
         Assert.Equal(!open, Told("The trapdoor is not open. Open it from the ladder, or climb down."));
     }
 }
