@@ -1,8 +1,8 @@
 namespace RenroNor.ConcernedLadders.Domain.Excavation
 {
     /// <summary>
-    /// Why a dig or an undo may not go ahead. None is zero so a default reads as no refusal; each
-    /// value has its own sentence in DigText.Refusal.
+    /// Why a dig or an undo may not go ahead, which DigText.Refusal tells the player. None is zero
+    /// so a default reads as no refusal.
     /// </summary>
     internal enum ExcavationCommitRefusal
     {

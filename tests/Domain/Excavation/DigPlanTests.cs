@@ -24,7 +24,7 @@ namespace RenroNor.ConcernedLadders.Tests.Domain.Excavation
         }
 
         [Fact]
-        public void A_size_digs_its_side_and_depth_below_the_ring()
+        public void ASizeDigsItsSideAndDepthBelowTheRing()
         {
             DigSize size = DigSizes.All[DigSizes.DefaultIndex];
             DigFootprint footprint = DigSnap.Place(5, 6, size, new List<DigFootprint>());
@@ -40,7 +40,7 @@ namespace RenroNor.ConcernedLadders.Tests.Domain.Excavation
         }
 
         [Fact]
-        public void A_hole_beside_a_fresh_one_lines_up_with_it_and_a_far_one_keeps_the_world_grid()
+        public void AHoleBesideAFreshOneLinesUpWithItAndAFarOneKeepsTheWorldGrid()
         {
             DigSize size = new DigSize(4, 2);
             List<DigFootprint> dug = new List<DigFootprint> { DigFootprint.FromCorners(3, 3, 7, 7, 2) };
@@ -53,7 +53,7 @@ namespace RenroNor.ConcernedLadders.Tests.Domain.Excavation
         }
 
         [Fact]
-        public void Unreadable_ground_refuses_unloaded_before_not_finite()
+        public void UnreadableGroundRefusesUnloadedBeforeNotFinite()
         {
             DigFootprint footprint = DigFootprint.FromCorners(0, 0, 2, 2, 2);
             DigSamples samples = Ground(footprint, (x, z) => x == 1 && z == 1 ? float.NaN : 10f);
@@ -67,7 +67,7 @@ namespace RenroNor.ConcernedLadders.Tests.Domain.Excavation
         }
 
         [Fact]
-        public void Too_deep_refuses_the_dig_limit_before_the_undo_limit()
+        public void TooDeepRefusesTheDigLimitBeforeTheUndoLimit()
         {
             DigFootprint footprint = DigFootprint.FromCorners(0, 0, 2, 2, 2);
             Func<int, int, float> spike = (x, z) => x == 1 && z == 1 ? 20f : 10f;
@@ -80,7 +80,7 @@ namespace RenroNor.ConcernedLadders.Tests.Domain.Excavation
         }
 
         [Fact]
-        public void Ground_already_below_the_floor_leaves_nothing_to_dig()
+        public void GroundAlreadyBelowTheFloorLeavesNothingToDig()
         {
             DigFootprint footprint = DigFootprint.FromCorners(0, 0, 2, 2, 2);
 
