@@ -1,4 +1,3 @@
-using System.IO;
 using StandIn;
 using UnityEngine;
 using static RenroNor.ConcernedLadders.Tests.Jobs.TrapdoorTests;
@@ -6,17 +5,11 @@ using static RenroNor.ConcernedLadders.Tests.Jobs.TrapdoorTests;
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
 /// <summary>J9: the cellar doors on the hammer, both leaves on Use and in the way of things, and a ladder hung inside one.</summary>
-public sealed class CellarDoorTests : IDisposable
+public sealed class CellarDoorTests : WorldTest
 {
     const float G = World.Ground;
     const string Left = "slope/hinge_left", Right = "slope/hinge_right";
-    readonly string _root = Directory.CreateTempSubdirectory("cb-cellar-").FullName;
 
-    public void Dispose()
-    {
-        World.Quit();
-        Directory.Delete(_root, true);
-    }
 
     static void AssertLeaves(GameObject door, float angle)
     {

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using HarmonyLib;
 using StandIn;
@@ -8,19 +7,17 @@ using static RenroNor.ConcernedLadders.Tests.Jobs.ClimbTests;
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
 /// <summary>J7: the climbing pose through the animator's IK pass, and the walking pose when the presenter cannot install.</summary>
-public sealed class ClimbPoseTests : IDisposable
+public sealed class ClimbPoseTests : WorldTest
 {
     /// <summary>Wood rungs: three a metre from a sixth above each section's bottom, centred 0.16 out from the wall, 0.62 long.</summary>
     const float Pitch = 1f / 3f, RungPlane = Wall + 0.16f, HalfLength = 0.31f;
     static readonly AvatarIKGoal[] Hands = { AvatarIKGoal.LeftHand, AvatarIKGoal.RightHand };
-    readonly string _root = Directory.CreateTempSubdirectory("cb-pose-").FullName;
     readonly Harmony _retiredPose = new Harmony("com.renronor.valheim.concernedladders.pose");
 
-    public void Dispose()
+    public override void Dispose()
     {
-        World.Quit();
+        base.Dispose();
         _retiredPose.UnpatchAll(_retiredPose.Id);
-        Directory.Delete(_root, true);
     }
 
     static void Nothing() { }

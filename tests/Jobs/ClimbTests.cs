@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using StandIn;
 using UnityEngine;
@@ -6,18 +5,12 @@ using UnityEngine;
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
 /// <summary>J5 and J6: a 4 m ladder of two placed wood sections against a floor at its top, climbed from the plugin's start.</summary>
-public sealed class ClimbTests : IDisposable
+public sealed class ClimbTests : WorldTest
 {
     internal const float Ground = World.Ground, Top = World.Ground + 4f;
     /// <summary>The ladder's wall plane; it is climbed from +z, the floor lies behind it at -z.</summary>
     internal const float Wall = 2f;
-    readonly string _root = Directory.CreateTempSubdirectory("cb-climb-").FullName;
 
-    public void Dispose()
-    {
-        World.Quit();
-        Directory.Delete(_root, true);
-    }
 
     /// <summary>Loads the plugin, places two sections as the game does after placement (the registered prefab
     /// instantiated) and a floor whose top meets the ladder's; the player stands in front, looking at the ladder.</summary>

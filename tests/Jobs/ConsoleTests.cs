@@ -7,15 +7,9 @@ using UnityEngine;
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
 /// <summary>J15: cl_excavate typed into the game's console, with the Iron Shovel held and aimed at the ground.</summary>
-public sealed class ConsoleTests : IDisposable
+public sealed class ConsoleTests : WorldTest
 {
-    readonly string _root = Directory.CreateTempSubdirectory("cb-console-").FullName;
 
-    public void Dispose()
-    {
-        World.Quit();
-        Directory.Delete(_root, true);
-    }
 
     /// <summary>What the console prints for one typed line (a frame runs after it, as in the example).</summary>
     static string Type(string line)
@@ -51,8 +45,7 @@ public sealed class ConsoleTests : IDisposable
         Assert.Empty(Frames.Errors);
 
         World.Quit();
-        string config = Path.Combine(_root, "config", Plugin.PluginGuid + ".cfg");
-        File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), @"(\[Excavation\][^\[]*?\nEnabled = )true", "${1}false"));
+        SwitchOff("Excavation", "Enabled");
         World.Build(_root);
         World.Load<Plugin>();
         Assert.Equal("Unknown command: cl_excavate", Type("cl_excavate status"));

@@ -1,19 +1,13 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using StandIn;
 using UnityEngine;
 
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
 /// <summary>J14: earth blocks over the sloping border of a dug hole, and the hammer taking one away for nothing.</summary>
-public sealed class EarthFillTests : IDisposable
+public sealed class EarthFillTests : WorldTest
 {
-    readonly ShovelWorld _world = new ShovelWorld();
-
-    public void Dispose() => _world.Dispose();
-
     /// <summary>The earth blocks standing around the origin, by the cell their base covers.</summary>
     static Dictionary<(int X, int Z), GameObject> Blocks()
     {
@@ -27,7 +21,7 @@ public sealed class EarthFillTests : IDisposable
     [Fact]
     public void J14_BorderHoldsEarthUpToTheGroundAndTheHammerRemovesABlockForNothing()
     {
-        _world.Start();
+        ShovelWorld.Start(_root);
         ShovelWorld.AimAt(3, 3);
         ShovelWorld.Press("Attack");
 
@@ -59,10 +53,10 @@ public sealed class EarthFillTests : IDisposable
     [Fact]
     public void J14_EarthFillOffPlacesNoBlocks()
     {
-        _world.Start();
+        ShovelWorld.Start(_root);
         World.Quit();
-        File.WriteAllText(_world.ConfigFile, Regex.Replace(File.ReadAllText(_world.ConfigFile), @"EarthFill = true", "EarthFill = false"));
-        _world.Start();
+        SwitchOff("Excavation", "EarthFill");
+        ShovelWorld.Start(_root);
         ShovelWorld.AimAt(3, 3);
 
         ShovelWorld.Press("Attack");

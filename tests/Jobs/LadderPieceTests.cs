@@ -1,7 +1,5 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using RenroNor.ConcernedLadders.Runtime;
 using StandIn;
 using UnityEngine;
@@ -9,18 +7,12 @@ using UnityEngine;
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
 /// <summary>J2 and J3: the ladders on the hammer's Building tab, and the family ladders copied off their donor poles.</summary>
-public sealed class LadderPieceTests : IDisposable
+public sealed class LadderPieceTests : WorldTest
 {
     static readonly string[] Families = { "darkwood", "ashwood", "flametal", "dvergr", "log" };
     static readonly string[] Donors = { "darkwood_pole", "ashwood_pole_2m", "Piece_flametal_beam", "piece_dvergr_pole", "wood_pole_log" };
 
-    readonly string _root = Directory.CreateTempSubdirectory("cb-ladders-").FullName;
 
-    public void Dispose()
-    {
-        World.Quit();
-        Directory.Delete(_root, true);
-    }
 
     void Start()
     {
@@ -85,8 +77,7 @@ public sealed class LadderPieceTests : IDisposable
         }
 
         World.Quit();
-        string config = Path.Combine(_root, "config", Plugin.PluginGuid + ".cfg");
-        File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), @"(\[LadderFamilies\][^\[]*?\nEnabled = )true", "${1}false"));
+        SwitchOff("LadderFamilies", "Enabled");
         Start();
 
         Assert.All(Families, family => Assert.Null(OnHammer("tcc_ladder_" + family)));

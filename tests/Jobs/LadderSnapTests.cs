@@ -1,19 +1,12 @@
-using System.IO;
 using StandIn;
 using UnityEngine;
 
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
 /// <summary>J4: a ladder ghost on the hammer, aimed at a loft floor's edge, at a placed ladder's top and at its foot.</summary>
-public sealed class LadderSnapTests : IDisposable
+public sealed class LadderSnapTests : WorldTest
 {
-    readonly string _root = Directory.CreateTempSubdirectory("cb-snap-").FullName;
 
-    public void Dispose()
-    {
-        World.Quit();
-        Directory.Delete(_root, true);
-    }
 
     /// <summary>Aims from where the player stands, runs the frames the ghost needs, and reads the ghost back.</summary>
     static Transform AimGhost(float x, float y, float z)

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using StandIn;
 using UnityEngine;
@@ -7,7 +6,7 @@ using UnityEngine;
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
 /// <summary>J10: the railings the plugin's start puts on the hammer, checked on the built prefabs.</summary>
-public sealed class RailingTests : IDisposable
+public sealed class RailingTests : WorldTest
 {
     /// <summary>Family word, English name, station, material, and cost per shape (short, level, stair, steep, newel).</summary>
     static readonly (string Word, string Name, string Station, string Material, string[] Costs)[] Families =
@@ -28,15 +27,9 @@ public sealed class RailingTests : IDisposable
         ("steep", "45 {0} Stair Railing", 2f, 45f), ("newel", "{0} Newel Post", 0f, 0f),
     };
 
-    readonly string _root = Directory.CreateTempSubdirectory("cb-railing-").FullName;
 
     static string[] Same(string cost) => Enumerable.Repeat(cost, 5).ToArray();
 
-    public void Dispose()
-    {
-        World.Quit();
-        Directory.Delete(_root, true);
-    }
 
     [Fact]
     public void J10_FortyRailingsOnTheBuildingTabEachWithCostNameMeshColliderSnapsAndSlope()

@@ -1,28 +1,17 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using StandIn;
 using UnityEngine;
 
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
-/// <summary>The plugin started in a config folder of its own, the Iron Shovel in hand; shared by the shovel and earth-fill tests.</summary>
-internal sealed class ShovelWorld : IDisposable
+/// <summary>The plugin started with the Iron Shovel in hand, and the player's moves; shared by the shovel and earth-fill tests.</summary>
+internal static class ShovelWorld
 {
-    readonly string _root = Directory.CreateTempSubdirectory("cb-shovel-").FullName;
-
-    public string ConfigFile => Path.Combine(_root, "config", Plugin.PluginGuid + ".cfg");
-
-    public void Dispose()
-    {
-        World.Quit();
-        Directory.Delete(_root, true);
-    }
-
     /// <summary>Builds the world, loads the plugin and puts a fresh Iron Shovel in the player's hand.</summary>
-    public void Start()
+    public static void Start(string root)
     {
-        World.Build(_root);
+        World.Build(root);
         World.Load<Plugin>();
         Input.Equip(ObjectDB.instance.GetItemPrefab("tcc_iron_shovel").GetComponent<ItemDrop>().m_itemData.Clone());
     }
@@ -70,16 +59,12 @@ internal sealed class ShovelWorld : IDisposable
 }
 
 /// <summary>J11 to J13: the Iron Shovel crafted, digging the hole the preview shows, and filling it back.</summary>
-public sealed class ShovelTests : IDisposable
+public sealed class ShovelTests : WorldTest
 {
-    readonly ShovelWorld _world = new ShovelWorld();
-
-    public void Dispose() => _world.Dispose();
-
     [Fact]
     public void J11_ShovelIsCraftedAtTheForgeWithItsModelAndIconAndNoPickaxeAttack()
     {
-        _world.Start();
+        ShovelWorld.Start(_root);
 
         GameObject prefab = ObjectDB.instance.GetItemPrefab("tcc_iron_shovel");
         Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.gameObject == prefab);
@@ -97,7 +82,7 @@ public sealed class ShovelTests : IDisposable
     [Fact]
     public void J12_WheelChoosesTheSizeThePreviewAndPanelShowAndAttackDigsItInLine()
     {
-        _world.Start();
+        ShovelWorld.Start(_root);
         ShovelWorld.AimAt(3, 3);
         float camera = Vector3.Distance(GameCamera.instance.transform.position, World.Player.GetEyePoint());
 
@@ -140,7 +125,7 @@ public sealed class ShovelTests : IDisposable
     [InlineData("ward", "A ward protects this ground.")]
     public void J12_RefusedDigIsToldAndDigsNothing(string cause, string told)
     {
-        _world.Start();
+        ShovelWorld.Start(_root);
         if (cause == "stamina") World.Player.UseStamina(95f);
         else new GameObject("guard_stone").AddComponent<PrivateArea>().transform.position = new Vector3(-10f, World.Ground, -10f);
         float stamina = World.Player.GetStamina();
@@ -156,7 +141,7 @@ public sealed class ShovelTests : IDisposable
     [Fact]
     public void J13_SecondaryAttackTwiceFillsTheLastHoleBack()
     {
-        _world.Start();
+        ShovelWorld.Start(_root);
         ShovelWorld.AimAt(3, 3);
         ShovelWorld.Press("Attack");
         ShovelWorld.AssertHeights(48f, 2, 2, 4, 4);

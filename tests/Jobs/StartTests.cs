@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Managers;
@@ -10,7 +9,7 @@ using StandIn;
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
 /// <summary>J1 and J16: the plugin started through World as the example starts it, in a config folder of its own.</summary>
-public sealed class StartTests : IDisposable
+public sealed class StartTests : WorldTest
 {
     static readonly (string Section, string Key)[] Keys =
     {
@@ -19,14 +18,7 @@ public sealed class StartTests : IDisposable
     };
     static int _updates;
 
-    readonly string _root = Directory.CreateTempSubdirectory("cb-start-").FullName;
-    string ConfigFile => Path.Combine(_root, "config", Plugin.PluginGuid + ".cfg");
 
-    public void Dispose()
-    {
-        World.Quit();
-        Directory.Delete(_root, true);
-    }
 
     /// <summary>Builds the world, loads the plugin and returns its log lines.</summary>
     List<string> Start()
@@ -83,7 +75,7 @@ public sealed class StartTests : IDisposable
         Start();
         Assert.Contains(World.Scene.m_prefabs, prefab => prefab.name.StartsWith(prefix));
         World.Quit();
-        File.WriteAllText(ConfigFile, Regex.Replace(File.ReadAllText(ConfigFile), @"(\[" + section + @"\][^\[]*?\nEnabled = )true", "${1}false"));
+        SwitchOff(section, "Enabled");
 
         List<string> log = Start();
 

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using StandIn;
 using UnityEngine;
@@ -6,7 +5,7 @@ using UnityEngine;
 namespace RenroNor.ConcernedLadders.Tests.Jobs;
 
 /// <summary>J8: the trapdoors on the hammer, their lid on Use, and a ladder hung in one and climbed through it.</summary>
-public sealed class TrapdoorTests : IDisposable
+public sealed class TrapdoorTests : WorldTest
 {
     const float G = World.Ground;
     /// <summary>A point on the top of the door's front edge (its frame), seen from the floor in front.</summary>
@@ -21,13 +20,7 @@ public sealed class TrapdoorTests : IDisposable
         ("flametal", "Flametal", "blackforge", "FlametalNew 16"),
     };
 
-    readonly string _root = Directory.CreateTempSubdirectory("cb-trapdoor-").FullName;
 
-    public void Dispose()
-    {
-        World.Quit();
-        Directory.Delete(_root, true);
-    }
 
     /// <summary>The nine pieces of one kind on the hammer's Building tab, with their English names, stations and costs.</summary>
     internal static void AssertNinePieces(string root, string prefix, string kind)
