@@ -382,6 +382,13 @@ internal sealed class ExcavationPreview : IDisposable
         try { HideVisuals(); } catch { /* ditto */ }
         try
         {
+            if (_root != null) { UnityEngine.Object.Destroy(_root); }
+            if (_label != null) { UnityEngine.Object.Destroy(_label.gameObject); }
+            if (_material != null) { UnityEngine.Object.Destroy(_material); }
+        }
+        catch { /* ditto */ }
+        try
+        {
             if (_hint != null) { KeyHintManager.Instance.RemoveKeyHint(_hint); }
         }
         catch { /* ditto */ }

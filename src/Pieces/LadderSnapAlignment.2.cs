@@ -273,8 +273,8 @@ namespace RenroNor.ConcernedLadders.Pieces
                     // Grows from the whole run's top rather than this section's, and only in
                     // automatic mode when the joint was not pinned and the column's foot rests on
                     // something.
-                    if (!nailed && mode == LadderSnapMode.Auto && StandsOnSomething(lowerTop)
-                        && LadderSegment.TryRun(partner, Run, out LadderGeometry lower))
+                    if (!nailed && mode == LadderSnapMode.Auto && LadderSegment.TryRun(partner, Run, out LadderGeometry lower)
+                        && StandsOnSomething(LadderSegment.Vector(lower.Bottom)))
                     {
                         // A column on firm ground grows from its top.
                         if (LadderSnap.TryExtendColumn(lower.Top.Y, lower.Bottom, lower.Top, LadderSnap.Extend.Above, true,

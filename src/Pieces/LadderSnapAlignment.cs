@@ -283,9 +283,9 @@ namespace RenroNor.ConcernedLadders.Pieces
                     out ClimbPoint stackOrigin, out bool previewFaceless))
                 {
                     // The ghost is carried to the top of the whole column only in Auto mode, when
-                    // the preview is not faceless and the partner's bottom rests on ground.
-                    if (!previewFaceless && mode == LadderSnapMode.Auto && StandsOnSomething(partnerBottom)
-                        && LadderSegment.TryRun(host, Run, out LadderGeometry stackRun))
+                    // the preview is not faceless and the column's foot rests on ground.
+                    if (!previewFaceless && mode == LadderSnapMode.Auto && LadderSegment.TryRun(host, Run, out LadderGeometry stackRun)
+                        && StandsOnSomething(LadderSegment.Vector(stackRun.Bottom)))
                     {
                         // Continue along the column's vertical lane.
                         ClimbPoint stackTop = stackRun.Top;

@@ -378,7 +378,7 @@ namespace RenroNor.ConcernedLadders.Runtime
         private bool Blocks(Collider collider)
         {
             if (collider == null || collider.isTrigger || IsOwn(collider)) return false;
-            return TrapdoorLid.BlocksByKind(collider); // terrain, piece or water: the query's whole diet
+            return TrapdoorLid.BlocksByKind(collider); // a mover, a piece or a free body, as for a trapdoor lid
         }
 
         private bool Moves(Collider collider)

@@ -1601,7 +1601,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 {
                     // Gravity goes back to what the body had before the mount, never to a fixed
                     // value.
-                    if (_wrotePhysics && departure != Departure.External) body.useGravity = _gravityBefore;
+                    if (_wrotePhysics) body.useGravity = _gravityBefore;
                     if (departure != Departure.External && player != null)
                     {
                         body.angularVelocity = Vector3.zero;

@@ -2188,7 +2188,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                         || departure == Departure.Drop))
                 {
                     // Gravity is restored only when the climb itself turned it off.
-                    if (_wrotePhysics && departure != Departure.External)
+                    if (_wrotePhysics)
                     {
                         body.useGravity = _gravityBefore;
                     }

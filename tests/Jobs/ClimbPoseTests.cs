@@ -25,11 +25,22 @@ public sealed class ClimbPoseTests : WorldTest
     /// <summary>How far a height lies above the rung centre under it (from 0.1 below a rung to 0.23 above it).</summary>
     static float AboveRung(float y) => y - (Ground + Pitch * (MathF.Floor((y - Ground + 0.1f) / Pitch - 0.5f) + 0.5f));
 
-    [Fact]
-    public void J7_HandsAndFeetRestOnRungsFollowTheClimbAndAreReleased()
+    /// <summary>Also with the hips bone turned from the player, as a rig's often is, its children kept in place.</summary>
+    [Theory]
+    [InlineData(0f)]
+    [InlineData(90f)]
+    public void J7_HandsAndFeetRestOnRungsFollowTheClimbAndAreReleased(float hipsTurn)
     {
         Player player = Start(_root);
         Animator animator = player.GetComponentInChildren<Animator>();
+        Quaternion turn = Quaternion.AngleAxis(hipsTurn, Vector3.right);
+        foreach (HumanBodyBones bone in new[] { HumanBodyBones.Spine, HumanBodyBones.LeftUpperLeg, HumanBodyBones.RightUpperLeg })
+        {
+            Transform child = animator.GetBoneTransform(bone);
+            child.localPosition = Quaternion.Inverse(turn) * child.localPosition;
+            child.localRotation = Quaternion.Inverse(turn);
+        }
+        animator.GetBoneTransform(HumanBodyBones.Hips).localRotation = turn;
         AvatarIKGoal[] limbs = Enum.GetValues<AvatarIKGoal>();
         Use();
         Climb(1f, 40);

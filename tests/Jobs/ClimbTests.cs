@@ -112,6 +112,22 @@ public sealed class ClimbTests : WorldTest
     }
 
     [Fact]
+    public void J5_ShovedOffTheLadderTheBodyFallsAgain()
+    {
+        Player player = Start(_root);
+        Use();
+        Climb(1f, 60);
+        Assert.True(player.transform.position.y > Ground + 0.5f);
+
+        player.transform.position += new Vector3(0f, 0f, 2f);
+        World.Step(100);
+
+        Assert.True(player.GetComponent<Rigidbody>().useGravity);
+        Assert.True(player.IsOnGround());
+        Assert.Equal(Ground, player.transform.position.y, 2);
+    }
+
+    [Fact]
     public void J5_UseInBuildModeAimedAtTheLadderMounts()
     {
         Player player = Start(_root);

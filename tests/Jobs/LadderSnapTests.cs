@@ -51,5 +51,11 @@ public sealed class LadderSnapTests : WorldTest
         AssertAt(new Vector3(0f, g, 3.07f), ghost.position);
         Assert.False(Screen.GhostShownValid);
         Assert.Equal(Player.PlacementStatus.Invalid, Screen.Placement);
+
+        // A column of three on the ground, aimed at its foot: the game's snap hangs the ghost under the
+        // middle section, and the ghost grows the column from its top instead.
+        for (int i = 0; i < 3; i++) UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("tcc_ladder_wood"), new Vector3(1.5f, g + 2f * i, 1.2f), Quaternion.identity);
+        ghost = AimGhost(1.5f, g + 0.2f, 1.2f);
+        AssertAt(new Vector3(1.5f, g + 6f, 1.2f), ghost.position);
     }
 }

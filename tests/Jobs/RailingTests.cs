@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using RenroNor.ConcernedLadders.Domain.Families;
+using RenroNor.ConcernedLadders.Domain.Railings;
 using StandIn;
 using UnityEngine;
 
@@ -79,5 +81,12 @@ public sealed class RailingTests : WorldTest
             Assert.True(Physics.Raycast(placed.transform.position + new Vector3(0f, 5f, shape.Run / 2f), Vector3.down, out RaycastHit hit, 10f, mask));
             Assert.Equal(World.Ground + rise / 2f + (shape.Run == 0f ? 1.2f : 0.95f), hit.point.y, 2);
         }
+    }
+
+    [Fact]
+    public void J10_TheDecoratedStyleDropsItsBottomRailOnlyOnASlope()
+    {
+        Assert.Contains(RailingDesign.Parts(RailingStyle.Decorated, RailingAngle.Short), part => part.Kind == RailingPartKind.BottomRail);
+        Assert.DoesNotContain(RailingDesign.Parts(RailingStyle.Decorated, RailingAngle.Stair), part => part.Kind == RailingPartKind.BottomRail);
     }
 }

@@ -341,8 +341,8 @@ namespace RenroNor.ConcernedLadders.Domain.Railings
             float end = post * 0.5f / run;
             // The handrail's centre, set half its width low so that its top is at HandrailHeight.
             float handTop = RailingGeometry.HandrailHeight - rail * 0.5f;
-            // The decorated style keeps its bottom rail only when level.
-            bool bottom = style != RailingStyle.Decorated || angle == RailingAngle.Level;
+            // The decorated style keeps its bottom rail only when level or short.
+            bool bottom = style != RailingStyle.Decorated || RailingGeometry.Rise(angle) == 0f;
             // One segment gives a single straight handrail and bottom rail from post to post.
             const int segments = 1;
             for (int segment = 0; segment < segments; segment++)

@@ -112,7 +112,7 @@ namespace RenroNor.ConcernedLadders.Runtime.Animation
         {
             if (BodyBound) return;
             Quaternion root = Player.transform.rotation;
-            BodyInPlayer = Quaternion.identity;
+            BodyInPlayer = Quaternion.Inverse(root) * Animator.bodyRotation;
             LiveBodyTwist = Quaternion.Angle(root, Animator.bodyRotation);
             // Both offsets are stored in body-local space, so they stay valid as the body rotates.
             BodyFromPelvis = Quaternion.Inverse(Animator.bodyRotation) * (Animator.bodyPosition - Hips.position);
