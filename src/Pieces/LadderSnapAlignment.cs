@@ -272,7 +272,7 @@ namespace RenroNor.ConcernedLadders.Pieces
 
             // Stacking on an existing section is tried before anything aimed at; side mode never
             // stacks.
-            LadderSegment host = side ? null : LadderSegment.FindStackPartner(origin, top, 0.01f, out _);
+            LadderSegment host = side ? null : LadderSegment.FindStackPartner(origin, top, LadderSnap.Coincident, out _);
             if (host != null)
             {
                 Transform partner = host.transform;
@@ -602,12 +602,12 @@ namespace RenroNor.ConcernedLadders.Pieces
 
         private static bool RoomBelowHatch(Transform hatch)
         {
-            return RoomBelow(hatch, HatchLadder.RoomProbe, 1.8f);
+            return RoomBelow(hatch, HatchLadder.RoomProbe, HatchLadder.RoomProbeDepth);
         }
 
         private static bool RoomBelowCellar(Transform cover)
         {
-            return RoomBelow(cover, CellarLadder.RoomProbe, 1.8f);
+            return RoomBelow(cover, CellarLadder.RoomProbe, CellarLadder.RoomProbeDepth);
         }
 
         private static bool RoomBelow(Transform piece, ClimbPoint probe, float depth)
