@@ -204,14 +204,14 @@ namespace RenroNor.ConcernedLadders.Pieces
             {
                 return false;
             }
-            GameObject g = _ghost(player);
+            GameObject ghostObject = _ghost(player);
             // An inactive ghost, or one without a LadderSegment, is never reported as a duplicate.
-            var own = g != null && g.activeSelf ? g.GetComponent<LadderSegment>() : null;
+            var own = ghostObject != null && ghostObject.activeSelf ? ghostObject.GetComponent<LadderSegment>() : null;
             if (own == null)
             {
                 return false;
             }
-            return LadderSegment.FindOverlapping(g.transform.TransformPoint(own.LocalBottom), DuplicateTolerance) != null;
+            return LadderSegment.FindOverlapping(ghostObject.transform.TransformPoint(own.LocalBottom), DuplicateTolerance) != null;
         }
 
         /// <summary>Side mode frees the ghost origin from the selected snap point.</summary>
@@ -222,14 +222,14 @@ namespace RenroNor.ConcernedLadders.Pieces
             {
                 return false;
             }
-            GameObject g = _ghost(player);
+            GameObject ghostObject = _ghost(player);
             // Only a ladder ghost whose selected snap point maps to a side mode is moved.
-            if (g == null || !g.activeSelf || g.GetComponent<LadderSegment>() == null
+            if (ghostObject == null || !ghostObject.activeSelf || ghostObject.GetComponent<LadderSegment>() == null
                 || !TrySelectedPoint(player, out LadderSnapMode mode, out Vector3 point) || !LadderSnapPoints.IsSide(mode))
             {
                 return false;
             }
-            Transform ghost = g.transform;
+            Transform ghost = ghostObject.transform;
             // The selected point is local to the ghost and is rotated but not scaled into world
             // space.
             free = ghost.position + ghost.rotation * point;
