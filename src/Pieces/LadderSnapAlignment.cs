@@ -265,8 +265,7 @@ namespace RenroNor.ConcernedLadders.Pieces
             // Reach is the player's placement distance plus the piece's own extra distance, and is
             // measured from the eye.
             float reach = player.m_maxPlaceDistance + piece.m_extraPlacementDistance;
-            Vector3 liveEye = player.GetEyePoint();
-            ClimbPoint eye = LadderSegment.Point(liveEye);
+            ClimbPoint eye = LadderSegment.Point(player.GetEyePoint());
             Vector3 origin = ghost.TransformPoint(section.LocalBottom);
             Vector3 top = ghost.TransformPoint(section.LocalTop);
 
@@ -288,8 +287,7 @@ namespace RenroNor.ConcernedLadders.Pieces
                         && StandsOnSomething(LadderSegment.Vector(stackRun.Bottom)))
                     {
                         // Continue along the column's vertical lane.
-                        ClimbPoint stackTop = stackRun.Top;
-                        if (LadderSnap.TryExtendColumn(stackTop.Y, stackRun.Bottom, stackRun.Top,
+                        if (LadderSnap.TryExtendColumn(stackRun.Top.Y, stackRun.Bottom, stackRun.Top,
                             LadderSnap.Extend.Above, true, out ClimbPoint extended, out _))
                         {
                             // Reach is checked against the column top, and failing it refuses the
