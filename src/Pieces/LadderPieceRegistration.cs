@@ -295,12 +295,12 @@ internal sealed class LadderPieceRegistration : IDisposable
         if (style.RailProfile == LadderProfile.Box && style.RungProfile == LadderProfile.Box)
         {
             // Square profiles: two rails and six rungs as plain boxes.
-            Box(holder.transform, "left_rail", new Vector3(-style.RailCentre, 1f, 0.16f),
+            Box(holder.transform, "left_rail", new Vector3(-style.RailCentre, 1f, LadderStyle.RailPlane),
                 new Vector3(style.RailWidth, 2f, style.RailDepth), material, region, layer);
-            Box(holder.transform, "right_rail", new Vector3(style.RailCentre, 1f, 0.16f),
+            Box(holder.transform, "right_rail", new Vector3(style.RailCentre, 1f, LadderStyle.RailPlane),
                 new Vector3(style.RailWidth, 2f, style.RailDepth), material, region, layer);
-            for (int index = 0; index < 6; index++)
-                Box(holder.transform, "rung_" + index, new Vector3(0f, LadderStyle.RungHeight(index), 0.16f),
+            for (int index = 0; index < RungShape.PerSection; index++)
+                Box(holder.transform, "rung_" + index, new Vector3(0f, LadderStyle.RungHeight(index), RungShape.Plane),
                     new Vector3(2f * style.RungHalfLength, 2f * style.RungHalfHeight, 2f * style.RungHalfDepth),
                     material, region, layer);
             return holder;
@@ -310,10 +310,10 @@ internal sealed class LadderPieceRegistration : IDisposable
         // The rung is extruded along Y like the rails, and the 90° turn about Z below lays it
         // across the ladder.
         Mesh rung = Extruded(style.RungProfile, 2f * style.RungHalfHeight, 2f * style.RungHalfDepth, 2f * style.RungHalfLength, region);
-        Part(holder.transform, "left_rail", rail, new Vector3(-style.RailCentre, 1f, 0.16f), Quaternion.identity, material, layer);
-        Part(holder.transform, "right_rail", rail, new Vector3(style.RailCentre, 1f, 0.16f), Quaternion.identity, material, layer);
-        for (int index = 0; index < 6; index++)
-            Part(holder.transform, "rung_" + index, rung, new Vector3(0f, LadderStyle.RungHeight(index), 0.16f),
+        Part(holder.transform, "left_rail", rail, new Vector3(-style.RailCentre, 1f, LadderStyle.RailPlane), Quaternion.identity, material, layer);
+        Part(holder.transform, "right_rail", rail, new Vector3(style.RailCentre, 1f, LadderStyle.RailPlane), Quaternion.identity, material, layer);
+        for (int index = 0; index < RungShape.PerSection; index++)
+            Part(holder.transform, "rung_" + index, rung, new Vector3(0f, LadderStyle.RungHeight(index), RungShape.Plane),
                 Quaternion.Euler(0f, 0f, 90f), material, layer);
         return holder;
     }
