@@ -143,7 +143,7 @@ internal sealed class LadderPieceRegistration : IDisposable
             if (data == null || wear == null || view == null)
                 throw new InvalidOperationException("The structural donor is missing Piece, WearNTear or ZNetView.");
 
-            Material woodMaterial = FindMaterial(materialPrefab, materialName);
+            Material material = FindMaterial(materialPrefab, materialName);
             // LOD groups go first so that none keeps pointing at the renderers destroyed below.
             foreach (LODGroup lod in prefab.GetComponentsInChildren<LODGroup>(true))
                 UnityEngine.Object.DestroyImmediate(lod);
@@ -169,9 +169,9 @@ internal sealed class LadderPieceRegistration : IDisposable
                 wear.m_health = health.Value;
 
             // Fresh/worn/broken meshes, shaded darker per stage; no wet or snow visuals.
-            wear.m_new = Visual(prefab.transform, "new", woodMaterial, tint, 1f, style, region, layer);
-            wear.m_worn = Visual(prefab.transform, "worn", woodMaterial, tint, 0.82f, style, region, layer);
-            wear.m_broken = Visual(prefab.transform, "broken", woodMaterial, tint, 0.65f, style, region, layer);
+            wear.m_new = Visual(prefab.transform, "new", material, tint, 1f, style, region, layer);
+            wear.m_worn = Visual(prefab.transform, "worn", material, tint, 0.82f, style, region, layer);
+            wear.m_broken = Visual(prefab.transform, "broken", material, tint, 0.65f, style, region, layer);
             wear.m_wet = null;
             wear.m_snow = null;
             wear.m_snowWorn = null;
