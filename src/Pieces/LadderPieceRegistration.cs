@@ -380,20 +380,20 @@ internal sealed class LadderPieceRegistration : IDisposable
         // The perimeter is the cumulative distance at the last ring vertex. Side UVs map from 0 to
         // this value.
         float perimeter = ring[count - 1].Distance;
-        foreach (float z in new[] { -half, half })
+        foreach (float y in new[] { -half, half })
             foreach (ProfileVertex point in ring)
             {
-                vertices.Add(new Vector3(point.A, z, point.B));
+                vertices.Add(new Vector3(point.A, y, point.B));
                 normals.Add(new Vector3(point.NormalA, 0f, point.NormalB));
                 if (region.Tiles)
                 {
                     // Tiling runs U at twice the distance around the ring and V from 0 to 1 only
                     // when the length is 2 m. A 2 m rail runs from -1 to 1, so V goes from 0 to 1.
-                    uvs.Add(new Vector2(point.Distance * 2f, z / 2f + 0.5f));
+                    uvs.Add(new Vector2(point.Distance * 2f, y / 2f + 0.5f));
                 }
                 else
                 {
-                    var st = region.Map(z, point.Distance, -half, half, 0f, perimeter);
+                    var st = region.Map(y, point.Distance, -half, half, 0f, perimeter);
                     uvs.Add(new Vector2(st.U, st.V));
                 }
             }
@@ -406,22 +406,22 @@ internal sealed class LadderPieceRegistration : IDisposable
                 continue;
             // Ring vertices are stored bottom end first, then top end, so index + count is the
             // same profile point on the other end.
-            int front = index, frontNext = index + 1, back = index + count, backNext = index + 1 + count;
-            triangles.Add(front); triangles.Add(back); triangles.Add(frontNext);
-            triangles.Add(frontNext); triangles.Add(back); triangles.Add(backNext);
+            int bottom = index, bottomNext = index + 1, top = index + count, topNext = index + 1 + count;
+            triangles.Add(bottom); triangles.Add(top); triangles.Add(bottomNext);
+            triangles.Add(bottomNext); triangles.Add(top); triangles.Add(topNext);
         }
-        foreach (float z in new[] { -half, half })
+        foreach (float y in new[] { -half, half })
         {
-            float normalZ = z > 0f ? 1f : -1f;
+            float normalY = y > 0f ? 1f : -1f;
             // Each cap has its own centre vertex and its own copy of the ring with an axial
             // normal, so the caps shade flat and apart from the sides.
             int centre = vertices.Count;
-            vertices.Add(new Vector3(0f, z, 0f)); normals.Add(new Vector3(0f, normalZ, 0f));
+            vertices.Add(new Vector3(0f, y, 0f)); normals.Add(new Vector3(0f, normalY, 0f));
             uvs.Add(region.Tiles ? new Vector2(0.5f, 0.5f) : Cap(region, 0f, 0f, width, depth));
             int start = vertices.Count;
             foreach (ProfileVertex point in ring)
             {
-                vertices.Add(new Vector3(point.A, z, point.B)); normals.Add(new Vector3(0f, normalZ, 0f));
+                vertices.Add(new Vector3(point.A, y, point.B)); normals.Add(new Vector3(0f, normalY, 0f));
                 uvs.Add(region.Tiles ? new Vector2(point.A * 2f + 0.5f, point.B * 2f + 0.5f) : Cap(region, point.A, point.B, width, depth));
             }
             for (int index = 0; index < count - 1; index++)
@@ -431,7 +431,7 @@ internal sealed class LadderPieceRegistration : IDisposable
                 triangles.Add(centre);
                 // The winding is mirrored between the two caps so that both face outward along
                 // their normal.
-                if (normalZ > 0f) { triangles.Add(start + index + 1); triangles.Add(start + index); }
+                if (normalY > 0f) { triangles.Add(start + index + 1); triangles.Add(start + index); }
                 else { triangles.Add(start + index); triangles.Add(start + index + 1); }
             }
         }
