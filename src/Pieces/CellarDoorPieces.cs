@@ -241,7 +241,7 @@ internal sealed class CellarDoorPieceRegistration : IDisposable
 
         var runtime = prefab.GetComponentsInChildren<CellarLeaves>(true);
         // The range is written negated so that a NaN swing time also fails.
-        if (runtime.Length != 1 || runtime[0].gameObject != prefab || !(runtime[0].SwingSeconds >= 0.1f && runtime[0].SwingSeconds <= 5f))
+        if (runtime.Length != 1 || runtime[0].gameObject != prefab || !(runtime[0].SwingSeconds >= HatchMotion.MinimumSwingSeconds && runtime[0].SwingSeconds <= HatchMotion.MaximumSwingSeconds))
             throw new InvalidOperationException("The leaf runtime is missing, duplicated or misconfigured.");
         // Every collider, inactive ones included, must be one the leaves ignore in their queries.
         // A single extra or missing collider fails.

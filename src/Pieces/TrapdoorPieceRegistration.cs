@@ -237,7 +237,7 @@ namespace RenroNor.ConcernedLadders.Pieces
             // reject a NaN swing time.
             if (lids.Length != 1 || lids[0].gameObject != prefab ||
                 lid == null || lid.GetComponent<BoxCollider>() == null ||
-                !(lids[0].SwingSeconds >= 0.1f) || !(lids[0].SwingSeconds <= 5f))
+                !(lids[0].SwingSeconds >= HatchMotion.MinimumSwingSeconds) || !(lids[0].SwingSeconds <= HatchMotion.MaximumSwingSeconds))
             {
                 throw new InvalidOperationException(
                     "The lid runtime, its hinge or its collider is missing or misconfigured.");
