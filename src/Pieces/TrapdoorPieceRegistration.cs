@@ -97,7 +97,7 @@ namespace RenroNor.ConcernedLadders.Pieces
                 }
                 TrapdoorMaterials materials = TrapdoorBlueprint.MaterialsFor(family);
                 DoorSurface surface = DoorSurfaces.For(family);
-                Material header = DoorPieceKit.DonorMaterial(donor, materials.Lid);
+                Material lidMaterial = DoorPieceKit.DonorMaterial(donor, materials.Lid);
                 Material frame = DoorPieceKit.DonorMaterial(donor, materials.Frame);
                 // A worn frame material is optional. When it is absent, the "new" frame root also
                 // serves as the worn one.
@@ -137,14 +137,14 @@ namespace RenroNor.ConcernedLadders.Pieces
                 DoorPieceKit.RequireRoot(root, out piece, out wear, out door);
                 // The clone's requirements are checked before stripping, so a clone whose cost
                 // differs from the pinned cost is refused unchanged.
-                IReadOnlyList<string> purity =
+                IReadOnlyList<string> costDifferences =
                     TrapdoorBlueprint.RequirementMismatches(
                         family, DoorPieceKit.Requirements(piece));
-                if (purity.Count > 0)
+                if (costDifferences.Count > 0)
                 {
                     throw new InvalidOperationException(
                         "The clone's requirements are not the " +
-                        "pinned cost: " + string.Join("; ", purity));
+                        "pinned cost: " + string.Join("; ", costDifferences));
                 }
                 // The layer is checked before Strip so that a missing layer throws before the
                 // clone is altered.
@@ -179,9 +179,9 @@ namespace RenroNor.ConcernedLadders.Pieces
                 DoorPieceKit.KinematicBody(hinge);
                 Collider(hinge.transform, TrapdoorBlueprint.LidCollider, layer);
                 TrapdoorPart lid = TrapdoorBlueprint.LidVisual;
-                Material hingeMaterial = DoorPieceKit.HingeMaterial(header);
+                Material hingeMaterial = DoorPieceKit.HingeMaterial(lidMaterial);
                 DoorPieceKit.LeafVisuals(hinge.transform, lid.Name, lid.Centre,
-                    lid.Size, LeafPattern.For(family), header, frame,
+                    lid.Size, LeafPattern.For(family), lidMaterial, frame,
                     hingeMaterial, surface, layer);
                 foreach (TrapdoorPart strap in TrapdoorBlueprint.HingeStraps)
                 {
@@ -275,9 +275,9 @@ namespace RenroNor.ConcernedLadders.Pieces
             UvRegion region, int layer)
         {
             GameObject root = DoorPieceKit.PresentationRoot(parent, name, layer);
-            foreach (TrapdoorPart piece in TrapdoorBlueprint.FrameVisuals)
+            foreach (TrapdoorPart part in TrapdoorBlueprint.FrameVisuals)
             {
-                Visual(root.transform, piece, material, region, layer);
+                Visual(root.transform, part, material, region, layer);
             }
             return root;
         }
