@@ -219,20 +219,20 @@ internal sealed class CellarDoorPieceRegistration : IDisposable
         foreach (var shape in CellarBlueprint.FrameMeshes)
         {
             var part = prefab.transform.Find(shape.Name);
-            var trigger = part == null ? null : part.GetComponent<MeshCollider>();
+            var collider = part == null ? null : part.GetComponent<MeshCollider>();
             // A frame collider under a rigidbody would move with that body, so frame colliders
             // must stay static.
-            if (trigger == null || !trigger.convex || trigger.sharedMesh == null || trigger.isTrigger || UnderBody(part, prefab.transform))
+            if (collider == null || !collider.convex || collider.sharedMesh == null || collider.isTrigger || UnderBody(part, prefab.transform))
                 throw new InvalidOperationException("The frame collider " + shape.Name + " is missing or not a static convex mesh.");
         }
 
         /* The cover: under the slope, each leaf's pivot is a kinematic body
            without gravity and carries its leaf's box collider. */
-        var leaves = prefab.transform.Find("slope");
-        if (leaves == null) throw new InvalidOperationException("The cellar door has no slope transform.");
+        var slope = prefab.transform.Find("slope");
+        if (slope == null) throw new InvalidOperationException("The cellar door has no slope transform.");
         foreach (var leaf in CellarBlueprint.Leaves)
         {
-            var pivot = leaves.Find(CellarBlueprint.Hinge(leaf));
+            var pivot = slope.Find(CellarBlueprint.Hinge(leaf));
             var body = pivot == null ? null : pivot.GetComponent<Rigidbody>();
             var collider = pivot == null ? null : pivot.Find(CellarBlueprint.LeafCollider(leaf).Name);
             if (body == null || !body.isKinematic || body.useGravity || collider == null || collider.GetComponent<BoxCollider>() == null)
