@@ -202,9 +202,8 @@ internal sealed class CellarDoorPieceRegistration : IDisposable
         {
             var part = new GameObject(prism.Name) { layer = layer };
             part.transform.SetParent(root.transform, false);
-            var shape = prism;
             part.AddComponent<MeshFilter>().sharedMesh = DoorPieceKit.UnityMesh(
-                "cellar_" + prism.Name + "_" + region.Key, () => CellarBlueprint.Mesh(shape, region));
+                "cellar_" + prism.Name + "_" + region.Key, () => CellarBlueprint.Mesh(prism, region));
             var renderer = part.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = material;
         }
