@@ -136,7 +136,7 @@ namespace RenroNor.ConcernedLadders.Items
                 // The numbers in this message are written out by hand and must match the
                 // Requirements above.
                 _log.Invoke("Registered tcc_iron_shovel (Iron Shovel, from PickaxeIron: "
-                    + shared.m_itemType + ", durability " + F(shared.m_maxDurability)
+                    + shared.m_itemType + ", durability " + Whole(shared.m_maxDurability)
                     + (shared.m_useDurability ? "" : " (unused)")
                     + ", repairable " + shared.m_canBeReparied
                     + "). Recipe" + (_craftable
@@ -264,16 +264,16 @@ namespace RenroNor.ConcernedLadders.Items
         /// </summary>
         internal void DisableRecipe()
         {
-            bool was = _craftable;
+            bool wasCraftable = _craftable;
             _craftable = false;
             Recipe recipe = _recipe;
             if (recipe != null) recipe.m_enabled = false;
-            if (was)
+            if (wasCraftable)
                 _log.Invoke("Iron Shovel recipe disabled for this session: excavation stopped after a fault (see"
                     + " above). Crafted shovels can still be repaired.");
         }
 
-        private static string F(float value)
+        private static string Whole(float value)
         {
             // Whole numbers only, for example 175.4 prints "175".
             return value.ToString("0", CultureInfo.InvariantCulture);
