@@ -50,14 +50,10 @@ namespace RenroNor.ConcernedLadders.Items
             Dictionary<string, string> items = new Dictionary<string, string>();
             // Translation keys are stored without the '$' prefix that the item config's tokens
             // carry.
-            string name = "$cl_item_iron_shovel".TrimStart('$');
-            items[name] = "Iron Shovel";
-            string description = "$cl_item_iron_shovel_description".TrimStart('$');
-            items[description] = IronShovel.Description();
-            string digPrompt = "$cl_hint_shovel_dig".TrimStart('$');
-            items[digPrompt] = "Dig";
-            string sizePrompt = "$cl_hint_shovel_size".TrimStart('$');
-            items[sizePrompt] = "Fill in (press twice)";
+            items["$cl_item_iron_shovel".TrimStart('$')] = "Iron Shovel";
+            items["$cl_item_iron_shovel_description".TrimStart('$')] = IronShovel.Description();
+            items["$cl_hint_shovel_dig".TrimStart('$')] = "Dig";
+            items["$cl_hint_shovel_size".TrimStart('$')] = "Fill in (press twice)";
             loc.AddTranslation(ref lang, items);
             PrefabManager.OnVanillaPrefabsAvailable += Register;
             _subscribed = true;
