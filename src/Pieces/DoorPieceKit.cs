@@ -242,10 +242,10 @@ namespace RenroNor.ConcernedLadders.Pieces
                 }
             }
             // The leaf is kept but it is a bare animation target now.
-            var stub = prefab.transform.Find("door");
+            var leaf = prefab.transform.Find("door");
             // A count of exactly one means only the Transform is left. Anything added to the leaf
             // before this check, a Rigidbody included, makes it throw.
-            if (stub == null || stub.childCount != 0 || stub.GetComponents<Component>().Length != 1)
+            if (leaf == null || leaf.childCount != 0 || leaf.GetComponents<Component>().Length != 1)
             {
                 throw new InvalidOperationException(
                     "The animated leaf is not a bare transform.");
