@@ -112,13 +112,13 @@ namespace RenroNor.ConcernedLadders.Pieces
                 // slab, centred at 0.995, spans 0.99 to 1.0, so together they fill the same unit
                 // cube.
                 ClimbPoint collisionCenter = new ClimbPoint(0, 0.5f, 0);
-                ClimbPoint collisionScale = new ClimbPoint(1, 1, 1);
+                ClimbPoint collisionSize = new ClimbPoint(1, 1, 1);
                 const float earthDepth = 0.99f;
                 GameObject visual = new GameObject("earth") { layer = layer };
                 visual.transform.SetParent(prefab.transform, false);
                 DoorPieceKit.VisualBox(visual.transform, "body", new ClimbPoint(0, earthDepth / 2, 0), new ClimbPoint(1, earthDepth, 1), _side, UvRegion.Tiling, layer);
                 DoorPieceKit.VisualBox(visual.transform, "top", new ClimbPoint(0, earthDepth + 0.005f, 0), new ClimbPoint(1, 0.01f, 1), _top, UvRegion.Tiling, layer);
-                DoorPieceKit.ColliderBox(prefab.transform, "collision", collisionCenter, collisionScale, layer);
+                DoorPieceKit.ColliderBox(prefab.transform, "collision", collisionCenter, collisionSize, layer);
                 // This makes 2 × 2 × 2 = 8 snap points, one per cube corner: x and z at ±0.5, y at
                 // 0 or 1.
                 for (int sideSign = -1; sideSign <= 1; sideSign += 2)
