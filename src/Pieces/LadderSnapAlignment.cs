@@ -55,8 +55,8 @@ namespace RenroNor.ConcernedLadders.Pieces
                 // applied, so a mismatch returns false with the game left unpatched.
                 var update = AccessTools.Method(
                     typeof(Player), "UpdatePlacementGhost", new[] { typeof(bool) });
-                var overlap = AccessTools.Method(typeof(Location), "IsInsideNoBuildLocation", new[] { typeof(Vector3) });
-                if (update == null || overlap == null || overlap.ReturnType != typeof(bool)
+                var noBuildCheck = AccessTools.Method(typeof(Location), "IsInsideNoBuildLocation", new[] { typeof(Vector3) });
+                if (update == null || noBuildCheck == null || noBuildCheck.ReturnType != typeof(bool)
                     || !Is<GameObject>("m_placementGhost")
                     || !Is<int>("m_manualSnapPoint")
                     || !Is<List<Transform>>("m_tempSnapPoints1")
@@ -85,7 +85,7 @@ namespace RenroNor.ConcernedLadders.Pieces
                     finalizer: new HarmonyMethod(typeof(LadderSnapAlignment), "AfterGhostUpdate"));
                 // This prefix returns void, so the original no-build check still runs, but on the
                 // position this prefix may rewrite.
-                _harmony.Patch(overlap,
+                _harmony.Patch(noBuildCheck,
                     prefix: new HarmonyMethod(typeof(LadderSnapAlignment), "BeforeValidity"));
                 return true;
             }
