@@ -57,7 +57,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
         /// </summary>
         internal static int ClampDepth(int depth)
         {
-            return Math.Max(1, Math.Min(7, depth));
+            return Math.Max(MinimumDepth, Math.Min(MaximumDepth, depth));
         }
 
         internal bool ContainsFloor(int x, int z)
@@ -99,7 +99,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
         /// </summary>
         private static void Side(int anchor, int aim, out int min, out int max)
         {
-            int span = Math.Max(1, Math.Min(8, Math.Abs(aim - anchor)));
+            int span = Math.Max(MinimumSide, Math.Min(MaximumSide, Math.Abs(aim - anchor)));
             if (aim < anchor)
             {
                 min = anchor - span;
