@@ -10,11 +10,11 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
     {
         internal const float UndoConfirmSeconds = 3f;
         private readonly DigHistory _history;
-        private readonly List<DigFootprint> _dug = new List<DigFootprint>(10);
+        private readonly List<DigFootprint> _dug = new List<DigFootprint>(DigHistory.Capacity);
         /// <summary>
         /// Starts at the same index as DigSizes.DefaultIndex.
         /// </summary>
-        private int _sizeIndex = 2;
+        private int _sizeIndex = DigSizes.DefaultIndex;
         private float _undoArmedAt = float.NaN;
 
         internal DigSession(DigHistory history)
