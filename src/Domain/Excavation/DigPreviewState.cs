@@ -121,13 +121,13 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
                 return ExcavationCommitRefusal.NoPreview;
             }
 
-            if (frame - this.LastFrame > 2 || frame < this.LastFrame)
+            if (frame - this.LastFrame > ExcavationPreviewRules.MaximumFrameAge || frame < this.LastFrame)
             {
                 return ExcavationCommitRefusal.NoPreview;
             }
 
             // The negated comparison also refuses when now is NaN.
-            if (!LadderRules.Finite(this.ShownSince) || !(now - this.ShownSince >= 0.2f))
+            if (!LadderRules.Finite(this.ShownSince) || !(now - this.ShownSince >= ExcavationPreviewRules.ConfirmDwellSeconds))
             {
                 return ExcavationCommitRefusal.NoPreview;
             }
