@@ -33,11 +33,11 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
 
             int unloaded = 0;
             int notFinite = 0;
-            float floor = float.NegativeInfinity;
+            float datum = float.NegativeInfinity;
             float ringMin = float.PositiveInfinity;
             // One pass over the footprint and its ring. Any unloaded or non-finite vertex anywhere
-            // counts toward a refusal, and only ring vertices feed the datum, which "floor" holds
-            // here as the highest ring height, and ringMin.
+            // counts toward a refusal, and only ring vertices feed datum, the highest ring height,
+            // and ringMin.
             for (int z = footprint.MinZ - 1; z <= footprint.MaxZ + 1; z++)
             {
                 for (int x = footprint.MinX - 1; x <= footprint.MaxX + 1; x++)
@@ -57,9 +57,9 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
 
                     if (!footprint.ContainsFloor(x, z))
                     {
-                        if (height > floor)
+                        if (height > datum)
                         {
-                            floor = height;
+                            datum = height;
                         }
 
                         if (height < ringMin)
@@ -84,12 +84,12 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
             }
 
             // For example, ring heights from 10 to 12.5 with depth 2 give a bottom of 10.5.
-            var bottom = floor - footprint.Depth;
+            var bottom = datum - footprint.Depth;
 
             int lowered = 0;
             int alreadyLower = 0;
             int atDepthLimit = 0;
-            int aboveDigLimit = 0;
+            int aboveUndoLimit = 0;
             float maxLowering = 0f;
             float volume = 0f;
             for (int z = footprint.MinZ; z <= footprint.MaxZ; z++)
@@ -121,7 +121,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
                     // Lowering any single vertex by more than 7.99 refuses the plan as UndoLimit.
                     if (height - bottom > 7.99f)
                     {
-                        aboveDigLimit++;
+                        aboveUndoLimit++;
                     }
 
                     lowered++;
@@ -140,13 +140,13 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
             if (atDepthLimit > 0)
             {
                 return Refused(footprint, DigRefusal.DigLimit, atDepthLimit,
-                    firstTileX, tileCountX, firstTileZ, tileCountZ, floor);
+                    firstTileX, tileCountX, firstTileZ, tileCountZ, datum);
             }
 
-            if (aboveDigLimit > 0)
+            if (aboveUndoLimit > 0)
             {
-                return Refused(footprint, DigRefusal.UndoLimit, aboveDigLimit,
-                    firstTileX, tileCountX, firstTileZ, tileCountZ, floor);
+                return Refused(footprint, DigRefusal.UndoLimit, aboveUndoLimit,
+                    firstTileX, tileCountX, firstTileZ, tileCountZ, datum);
             }
 
             // The shortest wall: the lowest ring height measured above the floor.
@@ -158,7 +158,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
             // NothingToDig when no vertex sits above the floor. The datum and counts are still
             // reported.
             return new DigPlan(footprint, lowered == 0 ? ExcavationStatus.NothingToDig : ExcavationStatus.Ready,
-                DigRefusal.None, 0, floor, lowered, volume, alreadyLower, maxLowering,
+                DigRefusal.None, 0, datum, lowered, volume, alreadyLower, maxLowering,
                 minWall, depth, firstTileX, tileCountX, firstTileZ, tileCountZ);
         }
 
