@@ -113,7 +113,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
                     // Refuses when the floor would sit more than 7.99 below the vertex's limit
                     // base. For example, limit base 20 with bottom 12.0 is refused, since 12.0 <
                     // 12.01.
-                    if (bottom < samples.LimitBase(x, z) - 8f + 0.01f)
+                    if (bottom < samples.LimitBase(x, z) - ExcavationPlanner.MaximumDigBelowBase + ExcavationPlanner.DigLimitMargin)
                     {
                         atDepthLimit++;
                     }
