@@ -99,13 +99,13 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
                     float height = samples.Height(x, z);
                     // Heights within 0.02 of the bottom count as already at depth, so they are
                     // neither lowered nor counted as lower.
-                    if (height < bottom - 0.02f)
+                    if (height < bottom - ExcavationPlanner.LevelTolerance)
                     {
                         alreadyLower++;
                         continue;
                     }
 
-                    if (height <= bottom + 0.02f)
+                    if (height <= bottom + ExcavationPlanner.LevelTolerance)
                     {
                         continue;
                     }
@@ -179,7 +179,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
                 for (int x = footprint.MinX; x <= footprint.MaxX; x++)
                 {
                     var height = samples.Height(x, z);
-                    if (height > plan.Bottom + 0.02f)
+                    if (height > plan.Bottom + ExcavationPlanner.LevelTolerance)
                     {
                         vertices.Add(new DigVertex(x, z, height, plan.Bottom));
                     }
@@ -214,12 +214,12 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
                     return ExcavationProgress.Unreadable;
                 }
 
-                if (height.Value < vertex.After - 0.02f)
+                if (height.Value < vertex.After - ExcavationPlanner.LevelTolerance)
                 {
                     return ExcavationProgress.Overshot;
                 }
 
-                if (height.Value > vertex.After + 0.02f)
+                if (height.Value > vertex.After + ExcavationPlanner.LevelTolerance)
                 {
                     anyAbove = true;
                 }
@@ -241,7 +241,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
                 return actual;
             }
 
-            return actual > plan.Bottom + 0.02f ? plan.Bottom : actual;
+            return actual > plan.Bottom + ExcavationPlanner.LevelTolerance ? plan.Bottom : actual;
         }
 
         /// <summary>

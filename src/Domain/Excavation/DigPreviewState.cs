@@ -153,7 +153,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
             return a.Footprint.Equals(b.Footprint) && a.Status == b.Status
                 && a.Refusal == b.Refusal && a.LoweredVertices == b.LoweredVertices
                 && (a.Status == ExcavationStatus.Refused
-                    || System.Math.Abs(a.Bottom - b.Bottom) <= 0.02f);
+                    || System.Math.Abs(a.Bottom - b.Bottom) <= ExcavationPlanner.LevelTolerance);
         }
     }
 }

@@ -31,7 +31,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
                     return UndoRefusal.Unloaded;
                 }
 
-                if (Math.Abs(height.Value - vertex.After) > 0.02f)
+                if (Math.Abs(height.Value - vertex.After) > ExcavationPlanner.LevelTolerance)
                 {
                     return UndoRefusal.Changed;
                 }
@@ -69,12 +69,12 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
                     return ExcavationProgress.Unreadable;
                 }
 
-                if (height.Value > vertex.Before + 0.02f)
+                if (height.Value > vertex.Before + ExcavationPlanner.LevelTolerance)
                 {
                     return ExcavationProgress.Overshot;
                 }
 
-                if (height.Value < vertex.Before - 0.02f)
+                if (height.Value < vertex.Before - ExcavationPlanner.LevelTolerance)
                 {
                     pending = true;
                 }
