@@ -153,13 +153,13 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
             float minWall = ringMin - bottom;
 
             // A missing or non-finite water level gives a depth of 0, which never floods.
-            float depth = waterLevel.HasValue && LadderRules.Finite(waterLevel.Value)
+            float waterDepth = waterLevel.HasValue && LadderRules.Finite(waterLevel.Value)
                 ? waterLevel.Value - bottom : 0f;
             // NothingToDig when no vertex sits above the floor. The datum and counts are still
             // reported.
             return new DigPlan(footprint, lowered == 0 ? ExcavationStatus.NothingToDig : ExcavationStatus.Ready,
                 DigRefusal.None, 0, datum, lowered, volume, alreadyLower, maxLowering,
-                minWall, depth, firstTileX, tileCountX, firstTileZ, tileCountZ);
+                minWall, waterDepth, firstTileX, tileCountX, firstTileZ, tileCountZ);
         }
 
         // Only the vertices actually lowered.
