@@ -198,15 +198,15 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
         /// </summary>
         internal static string Detail(in DigPlan plan)
         {
-            DigFootprint f = plan.Footprint;
-            string line = Volume(f) + " m at (" + N(f.MinX) + ", " + N(f.MinZ) + ")-(" + N(f.MaxX) + ", " + N(f.MaxZ) + ")";
+            DigFootprint footprint = plan.Footprint;
+            string line = Volume(footprint) + " m at (" + N(footprint.MinX) + ", " + N(footprint.MinZ) + ")-(" + N(footprint.MaxX) + ", " + N(footprint.MaxZ) + ")";
 
             if (plan.Status == ExcavationStatus.Refused)
             {
                 return line + ": refused, " + plan.Refusal.ToString() + " at " + N(plan.RefusalVertices) + " point(s). " + (Plan(in plan) ?? string.Empty);
             }
 
-            string text = line + ": floor at " + F(plan.Bottom) + " m (ground " + F(plan.Datum) + " m); lowers " + N(plan.LoweredVertices) + " point(s), " + F(plan.LoweredVolume) + " m3, leaves " + N(plan.AlreadyLower) + " already lower; walls " + F(plan.MinWallHeight) + " to " + F(f.Depth) + " m.";
+            string text = line + ": floor at " + F(plan.Bottom) + " m (ground " + F(plan.Datum) + " m); lowers " + N(plan.LoweredVertices) + " point(s), " + F(plan.LoweredVolume) + " m3, leaves " + N(plan.AlreadyLower) + " already lower; walls " + F(plan.MinWallHeight) + " to " + F(footprint.Depth) + " m.";
 
             if (plan.Status == ExcavationStatus.NothingToDig)
             {
