@@ -62,7 +62,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
         {
             this.Clear();
             var footprint = plan.Footprint;
-            const float offset = 0.05f;
+            const float offset = ExcavationPreviewRules.LineLift;
             // A non-finite datum, as refused plans may carry, leaves every line empty.
             if (!LadderRules.Finite(plan.Datum))
             {
@@ -114,7 +114,7 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
 
             const float perimeter = 1f;
             this.Rectangle(Floor, footprint.MinX * perimeter, footprint.MinZ * perimeter,
-                footprint.MaxX * perimeter, footprint.MaxZ * perimeter, groundY + 0.05f);
+                footprint.MaxX * perimeter, footprint.MaxZ * perimeter, groundY + ExcavationPreviewRules.LineLift);
         }
 
         /// <summary>
