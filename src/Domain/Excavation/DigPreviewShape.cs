@@ -73,11 +73,11 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
             var bottom = plan.Bottom + offset;
             // Vertex coordinates map one to one onto world units here. For example, MaxX 6 is
             // drawn at 6.
-            const float perimeter = 1f;
-            float ex = footprint.MinX * perimeter;
-            float ez = footprint.MinZ * perimeter;
-            float bx = footprint.MaxX * perimeter;
-            float bz = footprint.MaxZ * perimeter;
+            const float spacing = ExcavationGeometry.VertexSpacing;
+            float ex = footprint.MinX * spacing;
+            float ez = footprint.MinZ * spacing;
+            float bx = footprint.MaxX * spacing;
+            float bz = footprint.MaxZ * spacing;
 
             this.Rectangle(Top, ex, ez, bx, bz, top);
             this.Rectangle(Floor, ex, ez, bx, bz, bottom);
@@ -88,8 +88,8 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
             {
                 bool far = index == 1 || index == 2;
                 bool southNorth = index >= 2;
-                float x = (far ? footprint.MaxX : footprint.MinX) * perimeter;
-                float z = (southNorth ? footprint.MaxZ : footprint.MinZ) * perimeter;
+                float x = (far ? footprint.MaxX : footprint.MinX) * spacing;
+                float z = (southNorth ? footprint.MaxZ : footprint.MinZ) * spacing;
                 this.Segment(FirstWall + index, x, top, z, x, bottom, z);
             }
 
@@ -112,9 +112,9 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
                 return;
             }
 
-            const float perimeter = 1f;
-            this.Rectangle(Floor, footprint.MinX * perimeter, footprint.MinZ * perimeter,
-                footprint.MaxX * perimeter, footprint.MaxZ * perimeter, groundY + ExcavationPreviewRules.LineLift);
+            const float spacing = ExcavationGeometry.VertexSpacing;
+            this.Rectangle(Floor, footprint.MinX * spacing, footprint.MinZ * spacing,
+                footprint.MaxX * spacing, footprint.MaxZ * spacing, groundY + ExcavationPreviewRules.LineLift);
         }
 
         /// <summary>
