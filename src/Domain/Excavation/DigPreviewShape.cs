@@ -74,29 +74,29 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
             // Vertex coordinates map one to one onto world units here. For example, MaxX 6 is
             // drawn at 6.
             const float spacing = ExcavationGeometry.VertexSpacing;
-            float ex = footprint.MinX * spacing;
-            float ez = footprint.MinZ * spacing;
-            float bx = footprint.MaxX * spacing;
-            float bz = footprint.MaxZ * spacing;
+            float minX = footprint.MinX * spacing;
+            float minZ = footprint.MinZ * spacing;
+            float maxX = footprint.MaxX * spacing;
+            float maxZ = footprint.MaxZ * spacing;
 
-            this.Rectangle(Top, ex, ez, bx, bz, top);
-            this.Rectangle(Floor, ex, ez, bx, bz, bottom);
+            this.Rectangle(Top, minX, minZ, maxX, maxZ, top);
+            this.Rectangle(Floor, minX, minZ, maxX, maxZ, bottom);
 
             // Walls go in rectangle point order: 0 at (MinX, MinZ), 1 at (MaxX, MinZ), 2 at (MaxX,
             // MaxZ), 3 at (MinX, MaxZ).
             for (int index = 0; index < 4; index++)
             {
-                bool far = index == 1 || index == 2;
-                bool southNorth = index >= 2;
-                float x = (far ? footprint.MaxX : footprint.MinX) * spacing;
-                float z = (southNorth ? footprint.MaxZ : footprint.MinZ) * spacing;
+                bool atMaxX = index == 1 || index == 2;
+                bool atMaxZ = index >= 2;
+                float x = (atMaxX ? footprint.MaxX : footprint.MinX) * spacing;
+                float z = (atMaxZ ? footprint.MaxZ : footprint.MinZ) * spacing;
                 this.Segment(FirstWall + index, x, top, z, x, bottom, z);
             }
 
             // The water line needs both a flooding plan and a finite water level passed in here.
             if (plan.Floods && waterLevel.HasValue && LadderRules.Finite(waterLevel.Value))
             {
-                this.Rectangle(Water, ex, ez, bx, bz, waterLevel.Value + offset);
+                this.Rectangle(Water, minX, minZ, maxX, maxZ, waterLevel.Value + offset);
             }
         }
 
