@@ -43,15 +43,15 @@ namespace RenroNor.ConcernedLadders.Domain.Excavation
             foreach (ShovelPart part in Parts)
             {
                 int count = part.Polygon.Count;
-                float a = 0f;
-                float b = 0f;
+                float sumA = 0f;
+                float sumB = 0f;
                 foreach ((float, float) p in part.Polygon)
                 {
-                    a += p.Item1;
-                    b += p.Item2;
+                    sumA += p.Item1;
+                    sumB += p.Item2;
                 }
 
-                ClimbPoint inside = part.Point((a / count, b / count), (part.From + part.To) * 0.5f);
+                ClimbPoint inside = part.Point((sumA / count, sumB / count), (part.From + part.To) * 0.5f);
                 CellarUv uv = part.Material == ShovelPartMaterial.Iron ? IronUv : WoodUv;
                 ClimbPoint[] foot = new ClimbPoint[count];
                 ClimbPoint[] head = new ClimbPoint[count];
