@@ -83,7 +83,7 @@ namespace RenroNor.ConcernedLadders.Excavation
             int count = Overlap(footprint, bottom, top, out overflow);
             pieces = 0;
             blocker = null;
-            int protectedCount = 0;
+            int obstructions = 0;
 
             for (int i = 0; i < count; i++)
             {
@@ -111,15 +111,15 @@ namespace RenroNor.ConcernedLadders.Excavation
 
                 // Fills were sorted earlier, so a fill with a moving body stays a fill rather than
                 // a blocker.
-                var kinematic = body != null && !body.isKinematic;
-                if (vehicle || kinematic || view == null || !view.IsValid()) { protectedCount++; blocker = blocker ?? NameOf(hit); continue; }
+                var looseBody = body != null && !body.isKinematic;
+                if (vehicle || looseBody || view == null || !view.IsValid()) { obstructions++; blocker = blocker ?? NameOf(hit); continue; }
 
                 // An object with several colliders is queued once, while blockers above are
                 // counted per collider.
                 if (!_seen.Add(view.gameObject)) continue;
                 if (view.GetComponent<Pickable>() != null) toPick.Add(view.gameObject); else toRemove.Add(view.gameObject);
             }
-            return protectedCount;
+            return obstructions;
         }
 
         private int Overlap(DigFootprint footprint, float bottom, float top, out bool overflow)
