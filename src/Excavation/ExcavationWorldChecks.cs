@@ -42,7 +42,7 @@ namespace RenroNor.ConcernedLadders.Excavation
             // about 3.9, which is the corner of the padded rectangle.
             float halfX = (footprint.Width + 2) * 0.5f;
             float halfZ = (footprint.Length + 2) * 0.5f;
-            return (float)System.Math.Sqrt((double)(halfX * halfX + halfZ * halfZ));
+            return (float)System.Math.Sqrt(halfX * halfX + halfZ * halfZ);
         }
 
         // Asks the wards over the footprint, letting a refusing ward flash.
