@@ -425,17 +425,17 @@ namespace RenroNor.ConcernedLadders.Excavation
             bool wardAllows = committing
                 ? ExcavationWorldChecks.WardAllows(footprint, plan.Datum)
                 : ExcavationWorldChecks.WardAllowsQuietly(footprint, plan.Datum);
-            // The no-build area and the survey are checked only when the ward allows. Feasibility
-            // stays 0 when either check fails.
+            // The no-build area and the survey are checked only when the ward allows. The
+            // obstruction count stays 0 when either check fails.
             bool noBuild = wardAllows && _world.InNoBuildArea(footprint, plan.Datum);
-            bool unreadable = false;
-            int feasibility = wardAllows && !noBuild
+            bool overflow = false;
+            int obstructions = wardAllows && !noBuild
                 ? _world.Survey(footprint, plan.Bottom, Math.Max(HighestGround(samples), plan.Datum),
-                    _pick, _remove, _fills, out pieces, out unreadable, out obstruction)
+                    _pick, _remove, _fills, out pieces, out overflow, out obstruction)
                 : 0;
             // Only picked and removed objects count as cleared; earth blocks are handled by Fill.
             cleared = _pick.Count + _remove.Count;
-            return DigGate.WorldChecks(wardAllows, noBuild, feasibility, unreadable);
+            return DigGate.WorldChecks(wardAllows, noBuild, obstructions, overflow);
         }
 
         /// <summary>
