@@ -593,11 +593,11 @@ namespace RenroNor.ConcernedLadders.Excavation
                 return DigText.Refusal(ExcavationCommitRefusal.NoBuildArea, ExcavationReadFault.None, default(DigPlan), null);
             }
 
-            int pieces = _world.Survey(record.Footprint, lowest, datum, _pick, _remove, _fills,
-                out int _pickable, out bool blackBox, out string _);
+            int obstructions = _world.Survey(record.Footprint, lowest, datum, _pick, _remove, _fills,
+                out int pieces, out bool overflow, out string _);
             // Anything found in the footprint blocks the undo, including earth blocks this feature
             // placed there.
-            bool blocked = blackBox || pieces > 0 || _pickable > 0 || _pick.Count > 0 || _remove.Count > 0 || FillInside(record.Footprint);
+            bool blocked = overflow || obstructions > 0 || pieces > 0 || _pick.Count > 0 || _remove.Count > 0 || FillInside(record.Footprint);
             // _fills is kept, because Unfill needs the earth blocks the survey found.
             _pick.Clear();
             _remove.Clear();
