@@ -636,15 +636,15 @@ namespace RenroNor.ConcernedLadders.Excavation
             _fillOccupied.Clear();
             // Place never returns an empty record, so this is always a real height: the lowest dug
             // vertex.
-            float datum = float.PositiveInfinity;
-            foreach (DigVertex v in placed.Vertices) { datum = Math.Min(datum, v.After); }
+            float bottom = float.PositiveInfinity;
+            foreach (DigVertex vertex in placed.Vertices) { bottom = Math.Min(bottom, vertex.After); }
             foreach (GameObject go in _fills)
             {
                 if (go == null) { continue; }
                 FillBlock block = EarthFillPlacement.Read(go);
                 // Blocks taken out are recorded so Unfill can stand them back; the rest mark their
                 // cells occupied so the plan does not place a second block there.
-                if (EarthFill.TakesOut(placed.Footprint, datum, block))
+                if (EarthFill.TakesOut(placed.Footprint, bottom, block))
                 {
                     _fillsOut.Add(go);
                     placed.FillRemoved.Add(block);
@@ -658,7 +658,7 @@ namespace RenroNor.ConcernedLadders.Excavation
             ExcavationClearing.RemoveFill(_fillsOut);
             _fillsOut.Clear();
             // The heights are those read in Evaluate, before the dig lands.
-            EarthFill.Plan(placed.Footprint, datum, Read(_samples), _fillOccupied, _fillPlan);
+            EarthFill.Plan(placed.Footprint, bottom, Read(_samples), _fillOccupied, _fillPlan);
             return EarthFillPlacement.Place(prefab, _fillPlan, placed.FillPlaced);
         }
 
