@@ -459,7 +459,7 @@ namespace RenroNor.ConcernedLadders.Excavation
                 // A dig places each vertex at its lowered height; an undo places it back at its
                 // original height.
                 float height = kind == DigFlightKind.Dig ? vertex.After : vertex.Before;
-                Vector3 point = new Vector3(vertex.X * 1.0f, ExcavationTerrainOps.OperationY(kind, height), vertex.Z * 1.0f);
+                Vector3 point = new Vector3(vertex.X * ExcavationGeometry.VertexSpacing, ExcavationTerrainOps.OperationY(kind, height), vertex.Z * ExcavationGeometry.VertexSpacing);
                 // The first refused spawn stops the loop, so the placed vertices are always a
                 // prefix of the record. For example, 18 placed of 25 leaves an 18-vertex record,
                 // logged as "7 of 25" refused.

@@ -63,7 +63,7 @@ namespace RenroNor.ConcernedLadders.Excavation
             _smooths.Clear();
             // A lattice point x maps to world x * scale, so with 1 lattice coordinates are world
             // coordinates.
-            float scale = 1f;
+            float scale = ExcavationGeometry.VertexSpacing;
             // Adds a one-point ring around the footprint: MinX 4 and MaxX 7 read points 3 to 8.
             int first = footprint.MinX - 1;
             int last = footprint.MaxX + 1;
