@@ -38,8 +38,8 @@ internal sealed class ExcavationPreview : IDisposable
 
     private bool _faulted;
 
-    // Seven line spans: four footprint edges, the outer rim, the floor rim, the cross-mouth.
-    private readonly LineRenderer[] _lines = new LineRenderer[7];
+    // Seven line spans: four footprint edges, the outer rim, the floor rim, the water line.
+    private readonly LineRenderer[] _lines = new LineRenderer[DigPreviewShape.LineCount];
     /// <summary>
     /// Indexed by point count, so it holds arrays of length 0 to 4. DrawLines looks up Shape.Count
     /// there, which means a span may have at most four points.
@@ -287,9 +287,9 @@ internal sealed class ExcavationPreview : IDisposable
             line.positionCount = count;
             line.SetPositions(buffer);
             line.loop = shape.Loop(i);
-            // Every line but the cross-mouth carries the plan's colour; the
-            // cross-mouth wears the water colour.
-            Color lineColor = i == 6 ? WaterColor : color;
+            // Every line but the water line carries the plan's colour; the
+            // water line wears the water colour.
+            Color lineColor = i == DigPreviewShape.Water ? WaterColor : color;
             line.startColor = lineColor;
             line.endColor = lineColor;
             line.enabled = true;
