@@ -114,7 +114,7 @@ namespace RenroNor.ConcernedLadders.Excavation
                 if (_mask == 0) _mask = LayerMask.GetMask("piece");
                 // The 0.25 margin also catches blocks whose colliders only touch the edge. A
                 // radius of 2 searches 2.25.
-                int count = Physics.OverlapSphereNonAlloc(__instance.transform.position, radius + 0.25f,
+                int count = Physics.OverlapSphereNonAlloc(__instance.transform.position, radius + EarthFill.ClearMargin,
                     Hits, _mask, QueryTriggerInteraction.Ignore);
                 Found.Clear();
                 Seen.Clear();
