@@ -66,11 +66,11 @@ internal static class LadderRules
         if (anchor < 0) return false;
         var ordered = new List<LadderSample> { samples[anchor] };
         var used = new HashSet<int> { anchorId };
-        foreach (var backward in new[] { false, true })
+        foreach (var upward in new[] { false, true })
         {
             while (true)
             {
-                var edge = backward ? ordered[ordered.Count - 1] : ordered[0];
+                var edge = upward ? ordered[ordered.Count - 1] : ordered[0];
                 var next = -1;
                 for (var i = 0; i < samples.Count; i++)
                 {
@@ -81,7 +81,7 @@ internal static class LadderRules
                     // A section at the same spot and facing whose height overlaps the current end
                     // makes the whole set ambiguous, so it fails.
                     if (beside && overlaps) return false;
-                    if ((backward ? Joins(edge.Geometry, candidate.Geometry) : Joins(candidate.Geometry, edge.Geometry)))
+                    if ((upward ? Joins(edge.Geometry, candidate.Geometry) : Joins(candidate.Geometry, edge.Geometry)))
                     {
                         // Two sections joining the same end is ambiguous and fails.
                         if (next >= 0) return false; next = i;
@@ -94,7 +94,7 @@ internal static class LadderRules
                 // per-joint offsets from adding up to a sideways lean.
                 if (selected.Geometry.Bottom.HorizontalDistanceTo(samples[anchor].Geometry.Bottom) > EndpointTolerance) return false;
                 used.Add(selected.Id);
-                if (backward) ordered.Add(selected); else ordered.Insert(0, selected);
+                if (upward) ordered.Add(selected); else ordered.Insert(0, selected);
             }
         }
         // Side, width and rung pitch come from the lowest section.
