@@ -65,10 +65,10 @@ internal static class LadderEdgeSnap
             var aim = request.Aim;
             var distances = new[] { Math.Abs(aim.X - minX), Math.Abs(aim.X - maxX), Math.Abs(aim.Z - minZ), Math.Abs(aim.Z - maxZ) };
             // Ties keep the lower index, in the order minX, maxX, minZ, maxZ.
-            var normal = 0; for (var i = 1; i < 4; i++) if (distances[i] < distances[normal]) normal = i;
+            var nearest = 0; for (var i = 1; i < 4; i++) if (distances[i] < distances[nearest]) nearest = i;
             // Index 0 gives -X, 1 gives +X, 2 gives -Z and 3 gives +Z.
-            normalX = normal == 1 ? 1 : normal == 0 ? -1 : 0;
-            normalZ = normal == 3 ? 1 : normal == 2 ? -1 : 0;
+            normalX = nearest == 1 ? 1 : nearest == 0 ? -1 : 0;
+            normalZ = nearest == 3 ? 1 : nearest == 2 ? -1 : 0;
             // By default the ladder hangs two metres below the floor top. In Bottom mode, or when
             // standing on the floor edge, it starts on the top surface.
             topY = maxY; bottomY = request.Mode == LadderSnapMode.Bottom || request.StandOnFloorEdge ? maxY : maxY - 2f;
@@ -108,8 +108,8 @@ internal static class LadderEdgeSnap
         if (request.HasBody)
         {
             // Takes the farther of the body's two bound corners along the normal.
-            var supported = Math.Max(request.BodyMin.X * normalX + request.BodyMin.Z * normalZ, request.BodyMax.X * normalX + request.BodyMax.Z * normalZ);
-            if (supported <= maximumBodyU) bodyU = Math.Max(bodyU, supported);
+            var bodyCornerU = Math.Max(request.BodyMin.X * normalX + request.BodyMin.Z * normalZ, request.BodyMax.X * normalX + request.BodyMax.Z * normalZ);
+            if (bodyCornerU <= maximumBodyU) bodyU = Math.Max(bodyU, bodyCornerU);
         }
 
         // The footprint is measured with the possibly turned facing, so a turned section still
