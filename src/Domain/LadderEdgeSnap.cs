@@ -71,7 +71,7 @@ internal static class LadderEdgeSnap
             normalZ = nearest == 3 ? 1 : nearest == 2 ? -1 : 0;
             // By default the ladder hangs two metres below the floor top. In Bottom mode, or when
             // standing on the floor edge, it starts on the top surface.
-            topY = maxY; bottomY = request.Mode == LadderSnapMode.Bottom || request.StandOnFloorEdge ? maxY : maxY - 2f;
+            topY = maxY; bottomY = request.Mode == LadderSnapMode.Bottom || request.StandOnFloorEdge ? maxY : maxY - SectionHeight;
         }
         else
         {
@@ -89,7 +89,7 @@ internal static class LadderEdgeSnap
             var atTop = request.Mode == LadderSnapMode.Top;
             // Top mode hangs the section two metres below the wall top. Otherwise it stands on the
             // wall's lowest point.
-            topY = atTop ? maxY : minY; bottomY = atTop ? maxY - 2f : minY;
+            topY = atTop ? maxY : minY; bottomY = atTop ? maxY - SectionHeight : minY;
         }
 
         // The tangent is the normal turned 90 degrees in XZ. Below, u is the distance along the
