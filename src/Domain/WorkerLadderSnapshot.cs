@@ -68,13 +68,13 @@ internal sealed class WorkerLadderSnapshot
             Invalidate();
             return false;
         }
-        var pairs = measured.OrderBy(item => item.Id).ToArray();
-        var nextIds = new string[pairs.Length];
-        var nextSections = new float[pairs.Length][];
-        for (var index = 0; index < pairs.Length; index++)
+        var sorted = measured.OrderBy(item => item.Id).ToArray();
+        var nextIds = new string[sorted.Length];
+        var nextSections = new float[sorted.Length][];
+        for (var index = 0; index < sorted.Length; index++)
         {
-            if (index > 0 && pairs[index].Id == pairs[index - 1].Id) { Invalidate(); return false; }
-            var item = pairs[index];
+            if (index > 0 && sorted[index].Id == sorted[index - 1].Id) { Invalidate(); return false; }
+            var item = sorted[index];
             // Front depth must lie in [0, 0.5]. Back depth must be at least -0.5 and strictly
             // behind the front.
             if (!item.Geometry.IsClimbable || !LadderRules.Finite(item.FrontDepth) || !LadderRules.Finite(item.BackDepth)
@@ -90,11 +90,11 @@ internal sealed class WorkerLadderSnapshot
         }
         // The load is compared by reference through a weak reference. A collected load counts as a
         // different one.
-        var load0 = _load != null && _load.TryGetTarget(out var existing) && existing == load;
-        var world0 = load0 && _world == world;
-        var changed = !world0 || !nextIds.SequenceEqual(_ids, StringComparer.Ordinal) || nextSections.Length != _sections.Length;
+        var sameLoad = _load != null && _load.TryGetTarget(out var existing) && existing == load;
+        var sameWorld = sameLoad && _world == world;
+        var changed = !sameWorld || !nextIds.SequenceEqual(_ids, StringComparer.Ordinal) || nextSections.Length != _sections.Length;
         if (!changed) for (var index = 0; index < nextSections.Length; index++) if (!nextSections[index].SequenceEqual(_sections[index])) { changed = true; break; }
-        if (!world0)
+        if (!sameWorld)
         {
             // A fresh epoch resets the generation, and changed is then true, so the first read of
             // an epoch reports generation 1.
