@@ -77,10 +77,10 @@ namespace RenroNor.ConcernedLadders.Domain
         {
             // Non-finite heights and arrays of unequal length give -1. Null arrays throw.
             if (!ClimbPolicy.Finite(handHeight) || sectionBottoms.Length != sectionTops.Length) return -1;
-            float feet = Math.Min(Math.Max(handHeight, runBottom), runTop);
+            float height = Math.Min(Math.Max(handHeight, runBottom), runTop);
             int supporting = -1;
             for (int i = 0; i < sectionBottoms.Length; i++)
-                if (feet >= sectionBottoms[i] - 0.001f && feet <= sectionTops[i] + 0.001f)
+                if (height >= sectionBottoms[i] - 0.001f && height <= sectionTops[i] + 0.001f)
                     if (supporting < 0 || sectionBottoms[i] > sectionBottoms[supporting]) supporting = i;
             // -1 when no section covers the clamped height.
             return supporting;
