@@ -116,8 +116,8 @@ internal static class ClimbPolicy
         }
 
         var depth = run.ReachFrom(feet) - planeDepth;
-        var width = Math.Max(0f, run.SidewaysOffsetOf(feet) - RungHalfWidth);
-        return (float)Math.Sqrt(depth * depth + width * width);
+        var lateral = Math.Max(0f, run.SidewaysOffsetOf(feet) - RungHalfWidth);
+        return (float)Math.Sqrt(depth * depth + lateral * lateral);
     }
 
     internal static float MountReach(
