@@ -67,7 +67,7 @@ internal static class LadderProfiles
                 // The centres of the two caps sit at plus and minus capRadius along the longer
                 // axis. An equal width and depth gives a circle.
                 var capRadius = Math.Max(0f, Math.Max(halfWidth, halfDepth) - stadiumMinor);
-                var betweenOffsets = halfDepth >= halfWidth;
+                var capsAlongDepth = halfDepth >= halfWidth;
                 const int arcSegments = 8;
                 var stadiumDistance = 0f;
                 ProfileVertex? lastPoint = null;
@@ -78,11 +78,11 @@ internal static class LadderProfiles
                     {
                         // Each cap sweeps half a turn. The second cap starts half a turn later, so
                         // the arcs join by straight edges.
-                        var angle = (betweenOffsets ? 0.0 : -Math.PI / 2) + Math.PI * cap + Math.PI * step / arcSegments;
+                        var angle = (capsAlongDepth ? 0.0 : -Math.PI / 2) + Math.PI * cap + Math.PI * step / arcSegments;
                         var cos = (float)Math.Cos(angle);
                         var sin = (float)Math.Sin(angle);
-                        var a = stadiumMinor * cos + (betweenOffsets ? 0f : lateral);
-                        var b = stadiumMinor * sin + (betweenOffsets ? lateral : 0f);
+                        var a = stadiumMinor * cos + (capsAlongDepth ? 0f : lateral);
+                        var b = stadiumMinor * sin + (capsAlongDepth ? lateral : 0f);
                         if (lastPoint.HasValue)
                         {
                             stadiumDistance += Length(a - lastPoint.Value.A, b - lastPoint.Value.B);
