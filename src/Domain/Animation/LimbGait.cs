@@ -153,7 +153,7 @@ internal sealed partial class LimbGait
                 : _clock < _reverseUntil ? _shape.ReverseSeconds : _shape.RejoinSeconds;
             // Exponential time constant is a third of the duration, which leaves about 5% of the
             // gap at the end of the duration.
-            float duty = duration / 3f;
+            float timeConstant = duration / 3f;
             // A synced limb snaps to within half a pitch, so it follows its target exactly instead
             // of lagging.
             if (_synced[limb] && !hold && Math.Abs(_shown[limb] - settled) < _pitch * .5f) _shown[limb] = settled;
@@ -161,7 +161,7 @@ internal sealed partial class LimbGait
             {
                 // Frame-rate-independent exponential approach; a zero-length step leaves the limb
                 // where it is.
-                float rate = seconds <= 0 ? 0 : 1 - (float)Math.Exp(-seconds / duty);
+                float rate = seconds <= 0 ? 0 : 1 - (float)Math.Exp(-seconds / timeConstant);
                 _shown[limb] += (settled - _shown[limb]) * rate;
                 _synced[limb] = !hold && Math.Abs(_shown[limb] - settled) < StallTravel;
                 if (_synced[limb]) _shown[limb] = settled;
@@ -197,25 +197,25 @@ internal sealed partial class LimbGait
     // The steps' own motion for the climber's body: up and toward the rungs from the current
     // loop's body table, and a lean off vertical, sampled at the feet's phase.
     internal void Body(float feetY, out float up, out float toward, out float lean)
-    { up = toward = lean = 0; if (!Ready || !Finite(feetY)) return; var jolt = Loop; float p = Phase(feetY); up = ClimbLoop.Sample(jolt.Body, p, 0); toward = ClimbLoop.Sample(jolt.Body, p, 1); lean = ClimbLoop.Sample(jolt.Lean, p); }
+    { up = toward = lean = 0; if (!Ready || !Finite(feetY)) return; var loop = Loop; float p = Phase(feetY); up = ClimbLoop.Sample(loop.Body, p, 0); toward = ClimbLoop.Sample(loop.Body, p, 1); lean = ClimbLoop.Sample(loop.Lean, p); }
 
     // Picks the current direction's phase shift that puts every limb's target nearest
     // to where it is shown now.
     void MatchPhase(float feetY)
     {
         // Index 0 holds the ascending shift and index 1 the descending one.
-        int shortfall = _descending ? 1 : 0;
+        int direction = _descending ? 1 : 0;
         float best = float.MaxValue, bestShift = 0;
         int k = Loop.StrideRungs;
         // Tries whole-rung shifts within one stride either side; a later shift wins only if it is
         // better by more than 1e-4.
         for (int s = -k; s < k; s++)
         {
-            _shift[shortfall] = s * _pitch; float score = 0;
+            _shift[direction] = s * _pitch; float score = 0;
             for (int limb = 0; limb < 4; limb++) { float c; score += Math.Abs(Target(limb, feetY, false, out c) - _shown[limb]); }
-            if (score < best - 1e-4f) { best = score; bestShift = _shift[shortfall]; }
+            if (score < best - 1e-4f) { best = score; bestShift = _shift[direction]; }
         }
-        _shift[shortfall] = bestShift;
+        _shift[direction] = bestShift;
     }
 
     internal static void Recovery(ClimbLoop loop, int limb, float pitch, float speed, out float seconds, out float mean, out float peak)
