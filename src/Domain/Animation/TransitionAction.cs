@@ -65,13 +65,13 @@ internal sealed class TransitionAction
     internal sealed class Builder
     {
         readonly TransitionAction _action;
-        readonly int _n;
+        readonly int _samples;
         /// <summary>
         /// samples must be at least 2: index k/(samples-1) divides by it.
         /// </summary>
         internal Builder(TransitionKind kind, float seconds, int samples = 41)
         {
-            _n = samples; _action = new TransitionAction { Kind = kind, Seconds = seconds };
+            _samples = samples; _action = new TransitionAction { Kind = kind, Seconds = seconds };
             for (int limb = 0; limb < 4; limb++)
             {
                 _action.Weight[limb] = Fill(1); _action.Reach[limb] = Fill(0);
@@ -90,9 +90,9 @@ internal sealed class TransitionAction
         // lateral across the rung (sign picks direction), outward off the ladder and up. Pulses add up.
         internal Builder Arc(int limb, float from, float to, float lat, float outward, float up)
         {
-            for (int k = 0; k < _n; k++)
+            for (int k = 0; k < _samples; k++)
             {
-                float p = (float)k / (_n - 1);
+                float p = (float)k / (_samples - 1);
                 // The ends of the window are excluded, where the pulse is zero anyway.
                 if (p <= from || p >= to) continue;
                 float pulse = (float)Math.Sin(Math.PI * (p - from) / (to - from)); pulse *= pulse;
@@ -101,16 +101,16 @@ internal sealed class TransitionAction
             return this;
         }
         internal TransitionAction Build() => _action;
-        float[] Fill(float value) { float[] t = new float[_n]; for (int k = 0; k < _n; k++) t[k] = value; return t; }
+        float[] Fill(float value) { float[] t = new float[_samples]; for (int k = 0; k < _samples; k++) t[k] = value; return t; }
         void Keys(float[] table, float[] keys)
         {
             // Keys must be in ascending progress; an out-of-order pair is never matched and leaves
             // the value held.
             if (keys.Length < 2 || keys.Length % 2 != 0) throw new ArgumentException("keys are progress/value pairs");
-            for (int k = 0; k < _n; k++)
+            for (int k = 0; k < _samples; k++)
             {
                 // Before the first key, the first value holds.
-                float p = (float)k / (_n - 1), value = keys[1];
+                float p = (float)k / (_samples - 1), value = keys[1];
                 for (int j = 0; j + 2 < keys.Length; j += 2)
                 {
                     if (p >= keys[j] && p <= keys[j + 2])
