@@ -97,7 +97,7 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
             // remaining 45%.
             float boardH = size.Y * BoardShare;
             float railH = size.Y - boardH;
-            float cy = centre.Y + size.Y / 2f;
+            float top = centre.Y + size.Y / 2f;
             float minX = centre.X - size.X / 2f;
 
             List<LeafPiece> pieces = new List<LeafPiece>(boardsN + 2);
@@ -105,11 +105,11 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
             {
                 float bx = minX + boardW / 2f + i * (boardW + BoardGap);
                 pieces.Add(new LeafPiece(name + "_board_" + i, LeafPieceRole.Board,
-                    new ClimbPoint(bx, cy - boardH / 2f, centre.Z),
+                    new ClimbPoint(bx, top - boardH / 2f, centre.Z),
                     new ClimbPoint(boardW, boardH, size.Z)));
             }
 
-            float railY = cy - boardH - railH / 2f;
+            float railY = top - boardH - railH / 2f;
             float railT = Math.Min(RailWidth, size.Z * RailInset);
             // The rails sit 0.3*Z either side of the centre. Their thickness is the lesser of 0.12
             // and 0.2*Z.
@@ -141,13 +141,13 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
             float railT = Math.Min(RailWidth, size.Z * RailWidth);
             for (int r = 0; r < rails.Length; r++)
             {
-                float wobble = centre.Z - size.Z / 2f + size.Z * rails[r];
+                float railZ = centre.Z - size.Z / 2f + size.Z * rails[r];
                 // The clamp keeps a rail's full thickness inside the leaf's depth, even at
                 // fraction 0 or 1.
-                wobble = Math.Max(centre.Z - size.Z / 2f + railT / 2f,
-                                  Math.Min(centre.Z + size.Z / 2f - railT / 2f, wobble));
+                railZ = Math.Max(centre.Z - size.Z / 2f + railT / 2f,
+                                 Math.Min(centre.Z + size.Z / 2f - railT / 2f, railZ));
                 pieces.Add(new LeafPiece(name + "_rail_" + r, railRole,
-                    new ClimbPoint(centre.X, (bot + top - boardsH) / 2f, wobble),
+                    new ClimbPoint(centre.X, (bot + top - boardsH) / 2f, railZ),
                     new ClimbPoint(size.X, size.Y - boardsH, railT)));
             }
 
