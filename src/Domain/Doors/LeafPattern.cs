@@ -295,8 +295,7 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
         internal static int BoardCount(float width)
         {
             // The same count rule as Boards, using BoardWidthMax and BoardGap.
-            int board = (int)Math.Ceiling((width + BoardGap) / (BoardWidthMax + BoardGap) - 1e-4);
-            return Math.Max(2, board);
+            return Math.Max(2, (int)Math.Ceiling((width + BoardGap) / (BoardWidthMax + BoardGap) - 1e-4));
         }
     }
 }
