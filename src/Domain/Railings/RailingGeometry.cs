@@ -360,32 +360,32 @@ namespace RenroNor.ConcernedLadders.Domain.Railings
             // Enough gaps that none exceeds BalusterPitch, less one because the posts close the
             // ends, and at least one baluster. Plain level: ceil(1.89 / 0.16) = 12 gaps, 11
             // balusters. Plain short: 6 gaps, 5 balusters.
-            int studs = Math.Max(1, (int)Math.Ceiling(span / BalusterPitch) - 1);
+            int balusters = Math.Max(1, (int)Math.Ceiling(span / BalusterPitch) - 1);
             // Balusters start at the bottom rail's centre line, or at the rail's base when the
             // style drops it.
             float lowHeight = bottom ? RailingGeometry.BottomRailHeight : 0f;
             // The handrail's underside, where each baluster stops. Plain: 0.95 - 0.06 = 0.89.
-            float tomHeight = RailingGeometry.HandrailHeight - rail;
+            float highHeight = RailingGeometry.HandrailHeight - rail;
             // Actual plan spacing, never more than BalusterPitch: 1.89 / 12 = 0.1575. Only the
             // scrolls read it, to stay inside a gap.
-            float pitch = span / (studs + 1);
+            float pitch = span / (balusters + 1);
             // The decorated knuckle is a ball wider than the baluster, halfway up it.
             float ball = bar * 2.6f;
-            for (int index = 1; index <= studs; index++)
+            for (int index = 1; index <= balusters; index++)
             {
-                // index runs 1 to studs over studs + 1 equal gaps, so no baluster lands on a post.
-                float t = end + (1f - 2f * end) * index / (studs + 1);
+                // index runs 1 to balusters over balusters + 1 equal gaps, so no baluster lands on a post.
+                float t = end + (1f - 2f * end) * index / (balusters + 1);
                 Point3 low = Above(angle, t, lowHeight);
-                Point3 tom = Above(angle, t, tomHeight);
+                Point3 high = Above(angle, t, highHeight);
                 // Detailed level has 13 gaps and 12 balusters, so the fourth, eighth and twelfth
                 // become scroll pairs.
-                if (style == RailingStyle.Detailed && RailingGeometry.IsStraight(angle) && index % IronScrollEvery == 0) AddScrollPair(parts, low, tom, pitch, bar);
+                if (style == RailingStyle.Detailed && RailingGeometry.IsStraight(angle) && index % IronScrollEvery == 0) AddScrollPair(parts, low, high, pitch, bar);
                 else
                 {
-                    parts.Add(new RailingPart(RailingPartKind.Baluster, low, tom, bar, Twist(style)));
+                    parts.Add(new RailingPart(RailingPartKind.Baluster, low, high, bar, Twist(style)));
                     if (style == RailingStyle.Decorated)
                     {
-                        Point3 mid = (low + tom) * 0.5f;
+                        Point3 mid = (low + high) * 0.5f;
                         // From and To are the same point; the mesh reads only From and Width for a
                         // knuckle.
                         parts.Add(new RailingPart(RailingPartKind.Knuckle, mid, mid, ball));
