@@ -442,11 +442,11 @@ namespace RenroNor.ConcernedLadders.Domain.Railings
                 {
                     // The spiral's centre sits one radius to its side and 1.05 radii above or
                     // below the middle. At t = 0 the spiral starts on the baluster's axis.
-                    Point3 end = centre + new Point3(0f, level * radius * 1.05f, side * radius);
-                    Point3 previous = Spiral(end, radius, side, level, 0f);
+                    Point3 spiralCentre = centre + new Point3(0f, level * radius * 1.05f, side * radius);
+                    Point3 previous = Spiral(spiralCentre, radius, side, level, 0f);
                     for (int step = 1; step <= steps; step++)
                     {
-                        Point3 next = Spiral(end, radius, side, level, step / (float)steps);
+                        Point3 next = Spiral(spiralCentre, radius, side, level, step / (float)steps);
                         // Strips are 0.8 of the baluster's width.
                         parts.Add(new RailingPart(RailingPartKind.Scroll, previous, next, bar * 0.8f));
                         previous = next;
