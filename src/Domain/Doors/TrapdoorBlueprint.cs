@@ -23,7 +23,7 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
         /// Returns a new point on each read, like the lid parts below.
         /// </summary>
         internal static ClimbPoint HingePosition =>
-            new ClimbPoint(0f, 0.096845f, 0.79f);
+            new ClimbPoint(0f, HatchGeometry.HingeY, HatchGeometry.HingeZ);
 
         internal static TrapdoorPart LidCollider => Lid("lid_collider", TrapdoorPartRole.LidCollider);
 
@@ -305,7 +305,7 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
 
         /// <summary>
         /// Depth 1.58 is twice 0.79 and the centre is at z -0.79, so the lid spans z 0 to -1.58.
-        /// Its thickness reuses StrapWidth (0.08), so with centre y -0.04 it spans y -0.08 to 0.
+        /// Its thickness is the lid's (0.08), so with centre y -0.04 it spans y -0.08 to 0.
         /// </summary>
         private static TrapdoorPart Lid(string name, TrapdoorPartRole role)
         {
@@ -314,9 +314,9 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
                 role,
                 new ClimbPoint(0f, -0.04f, -0.79f),
                 new ClimbPoint(
-                    1.58f,
-                    StrapWidth,
-                    1.58f));
+                    HatchGeometry.LidLength,
+                    HatchGeometry.LidThickness,
+                    HatchGeometry.LidLength));
         }
 
         /// <summary>
