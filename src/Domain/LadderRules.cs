@@ -34,7 +34,7 @@ internal static class LadderRules
     {
         // Radius must lie in [0.05, 1] and face depth in [0, 0.5], or this throws. Example: radius
         // 0.3 and depth 0.1 give 0.3 + 0.1 + 0.06 = 0.46.
-        if (!Finite(radius) || radius < MaximumFrameSeconds || radius > 1f || !Finite(frontFaceDepth) || frontFaceDepth < 0f || frontFaceDepth > .5f)
+        if (!Finite(radius) || radius < 0.05f || radius > 1f || !Finite(frontFaceDepth) || frontFaceDepth < 0f || frontFaceDepth > .5f)
             throw new ArgumentOutOfRangeException(nameof(radius), "The capsule and ladder face must have bounded dimensions.");
         return radius + frontFaceDepth + RouteLift;
     }
