@@ -206,14 +206,14 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
             new(new(-ClearHalfWidth, bottomY, ApertureFrontZ), new(ClearHalfWidth, topY, ApertureRearZ));
 
         /// <summary>
-        /// The radius must be finite and within FrontHeight..HalfModule; otherwise this returns
+        /// The radius must be finite and within 0.05..1; otherwise this returns
         /// false with both margins at negative infinity. With radius 0.3, side is 0.48 and travel
         /// is 1.65 - 0.6 = 1.05.
         /// </summary>
         internal static bool PassageMargins(float radius, out float side, out float travel)
         {
             side = travel = float.NegativeInfinity;
-            if (!Finite(radius) || radius < FrontHeight || radius > HalfModule) return false;
+            if (!Finite(radius) || radius < 0.05f || radius > 1f) return false;
             side = ClearHalfWidth - radius;
             travel = (ApertureRearZ - ApertureFrontZ) - 2f * radius;
             return true;
@@ -231,7 +231,7 @@ namespace RenroNor.ConcernedLadders.Domain.Doors
         internal static bool ClimberMargins(float radius, out float front, out float rear, out float side)
         {
             front = rear = side = float.NegativeInfinity;
-            if (!Finite(radius) || radius < FrontHeight || radius > HalfModule) return false;
+            if (!Finite(radius) || radius < 0.05f || radius > 1f) return false;
             LadderFootprint section = LadderFootprint.Section;
             float origin = PlannedLadderOrigin.Z + ClimbPolicy.LaneDepth(LadderFace.Front, radius, section.Back, section.Front);
             front = (origin - radius) - ApertureFrontZ;
