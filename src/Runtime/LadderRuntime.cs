@@ -590,7 +590,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 ? new[] { face, Opposite(face) }
                 : new[] { face };
             Vector3 source = feet + Vector3.up * (clearance.Height * 0.72f);
-            ClimbRefusal parled = ClimbRefusal.None;
+            ClimbRefusal keptRefusal = ClimbRefusal.None;
             foreach (LadderFace candidateFace in faces)
             {
                 // The blocker is cleared per face, so a refusal recorded for one face comes from
@@ -611,7 +611,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                     // From footing, the ladder point may sit at most 0.75 m above the feet.
                     if (standing - feet.y > TopSurfaceAbove)
                     {
-                        parled = Keep(parled, ClimbRefusal.OutOfReach);
+                        keptRefusal = Keep(keptRefusal, ClimbRefusal.OutOfReach);
                         continue;
                     }
                     // A floor found by probing from 0.3 m above the lane point, down to 0.5 m,
@@ -634,7 +634,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                             ? ClimbPolicy.SwimAlignmentAllowed(above, standing - feet.y)
                             : ClimbPolicy.AirAlignmentAllowed(above, standing - feet.y)))
                     {
-                        parled = Keep(parled, ClimbRefusal.OutOfReach);
+                        keptRefusal = Keep(keptRefusal, ClimbRefusal.OutOfReach);
                         continue;
                     }
                 }
@@ -646,13 +646,13 @@ namespace RenroNor.ConcernedLadders.Runtime
                         Mathf.Max(feet.y, standingLane.y) + 0.3f + clearance.Height + RouteTopMargin))
                 {
                     // A shut trapdoor across the route gets its own named refusal.
-                    parled = ClimbRefusal.HatchClosed;
+                    keptRefusal = ClimbRefusal.HatchClosed;
                 }
                 else if (topEntry && CellarLeaves.Any && CellarLeaves.RouteShut(
                         standingLane, clearance.Radius, Mathf.Min(topMinimum, standingLane.y),
                         Mathf.Max(feet.y, standingLane.y) + 0.3f + clearance.Height + RouteTopMargin))
                 {
-                    parled = ClimbRefusal.CellarClosed;
+                    keptRefusal = ClimbRefusal.CellarClosed;
                 }
                 else
                 {
@@ -673,7 +673,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                     // The approach from the chest to the grip point must be clear.
                     if (!clearance.HasLineOfSight(source, grab))
                     {
-                        parled = Keep(parled, FromBlocker(clearance.LastBlocker));
+                        keptRefusal = Keep(keptRefusal, FromBlocker(clearance.LastBlocker));
                         continue;
                     }
                     // A top entry also needs standing room on the lane 1 m below the top, or at
@@ -681,7 +681,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                     if (topEntry && !clearance.HasRoom(LanePoint(run, lane,
                         Mathf.Max(run.Bottom.Y, run.Top.Y - 1f))))
                     {
-                        parled = Keep(parled, FromBlocker(clearance.LastBlocker));
+                        keptRefusal = Keep(keptRefusal, FromBlocker(clearance.LastBlocker));
                         continue;
                     }
                     // The side standing point is the lane point moved sideways to keep the feet's
@@ -734,7 +734,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                     }
                     if (route == null)
                     {
-                        parled = Keep(parled, FromBlocker(clearance.LastBlocker));
+                        keptRefusal = Keep(keptRefusal, FromBlocker(clearance.LastBlocker));
                     }
                     else
                     {
@@ -752,7 +752,7 @@ namespace RenroNor.ConcernedLadders.Runtime
             }
             // When every face failed without a concrete reason, the refusal is reported as a plain
             // obstacle.
-            refusal = parled == ClimbRefusal.None ? ClimbRefusal.Obstacle : parled;
+            refusal = keptRefusal == ClimbRefusal.None ? ClimbRefusal.Obstacle : keptRefusal;
             detail += " blocker=" + clearance.LastBlocker + ":" + clearance.LastBlockerName;
             return false;
         }
