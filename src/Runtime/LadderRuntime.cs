@@ -628,11 +628,11 @@ namespace RenroNor.ConcernedLadders.Runtime
                 }
                 else
                 {
-                    float above = new Vector2(standingLane.x - feet.x,
+                    float horizontal = new Vector2(standingLane.x - feet.x,
                         standingLane.z - feet.z).magnitude;
                     if (!(player.IsSwimming()
-                            ? ClimbPolicy.SwimAlignmentAllowed(above, standing - feet.y)
-                            : ClimbPolicy.AirAlignmentAllowed(above, standing - feet.y)))
+                            ? ClimbPolicy.SwimAlignmentAllowed(horizontal, standing - feet.y)
+                            : ClimbPolicy.AirAlignmentAllowed(horizontal, standing - feet.y)))
                     {
                         keptRefusal = Keep(keptRefusal, ClimbRefusal.OutOfReach);
                         continue;
@@ -1536,9 +1536,9 @@ namespace RenroNor.ConcernedLadders.Runtime
             }
             // Top landings are searched in the Toward direction, beyond the ladder from the
             // climber's side.
-            Vector3 away = Toward();
-            Vector3 side = Vector3.Cross(Vector3.up, away);
-            Vector3 described = LadderSegment.Vector(_run.Top);
+            Vector3 toward = Toward();
+            Vector3 side = Vector3.Cross(Vector3.up, toward);
+            Vector3 runTop = LadderSegment.Vector(_run.Top);
             Vector3 point = LanePoint(_run, _laneDepth, _run.Top.Y);
             float radius = _clearance.Radius;
             // Candidates go centre first, then 0.4 m and 0.8 m slides to either side, each at
@@ -1549,7 +1549,7 @@ namespace RenroNor.ConcernedLadders.Runtime
             {
                 foreach (float distance in forwardDistances)
                 {
-                    Vector3 desired = described + away * distance + side * slide;
+                    Vector3 desired = runTop + toward * distance + side * slide;
                     if (TryTopLanding(desired))
                     {
                         return true;
@@ -1564,7 +1564,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 foreach (float distance in new[] { lateral, lateral + 0.4f })
                 {
                     if (TryTopLanding(point + side * (sign * distance))
-                        || TryTopLanding(described + side * (sign * distance)))
+                        || TryTopLanding(runTop + side * (sign * distance)))
                     {
                         return true;
                     }
@@ -1728,10 +1728,10 @@ namespace RenroNor.ConcernedLadders.Runtime
             }
             Vector3 feet = _body.position;
             Vector3 away = Away();
-            float coordinate = CellarLeaves.Any
+            float panel = CellarLeaves.Any
                 ? CellarLeaves.OverPanel(feet, floor)
                 : float.NegativeInfinity;
-            float[] lifts = CellarLadder.TryPanelLift(Mathf.Max(feet.y, floor.y), coordinate, out float panelTop)
+            float[] lifts = CellarLadder.TryPanelLift(Mathf.Max(feet.y, floor.y), panel, out float panelTop)
                 ? CellarLadder.Lifts(panelTop)
                 : new[] { 0.06f, 0.3f };
             // Each retreat of 0, 0.25 or 0.5 m is tried with each lift; with no retreat the body
