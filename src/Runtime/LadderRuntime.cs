@@ -453,7 +453,7 @@ namespace RenroNor.ConcernedLadders.Runtime
         {
             // The reach is measured from a chest point 72% up the capsule; for a 1.8 m capsule
             // that is 1.296 m above the feet.
-            Vector3 thoracic = feet + Vector3.up * (capsuleHeight * 0.72f);
+            Vector3 thoracic = feet + Vector3.up * (capsuleHeight * ClimbPolicy.ChestFraction);
             // The climbing plane lies midway between the back and front face depths, and the rung
             // tolerance is half the rung pitch.
             float plane = (segment.BackFaceDepth + segment.FrontFaceDepth) * 0.5f;
@@ -566,7 +566,7 @@ namespace RenroNor.ConcernedLadders.Runtime
             float reach = Reach(run, segment, feet, clearance.Height, supported);
             // The grip sits at 85% of the capsule height, and the lowest hang is derived from it,
             // the run bottom and half the rung pitch.
-            float gripHeight = clearance.Height * 0.85f;
+            float gripHeight = clearance.Height * ClimbPolicy.GripFraction;
             float rung = segment.RungPitch * 0.5f;
             float hang = ClimbPolicy.LowestHang(run.Bottom.Y, rung, gripHeight);
             LadderFace face = ClimbPolicy.FaceOf(
@@ -584,12 +584,12 @@ namespace RenroNor.ConcernedLadders.Runtime
             }
             // A top entry needs footing and feet no more than 0.3 m below the run top; on a 4 m
             // run that means feet at 3.7 m or higher.
-            bool topEntry = supported && feet.y >= run.Top.Y - 0.3f;
+            bool topEntry = supported && feet.y >= run.Top.Y - ClimbPolicy.TopEntryBelow;
             // A top entry may try the opposite face when the nearest one has no route.
             LadderFace[] faces = topEntry
                 ? new[] { face, Opposite(face) }
                 : new[] { face };
-            Vector3 source = feet + Vector3.up * (clearance.Height * 0.72f);
+            Vector3 source = feet + Vector3.up * (clearance.Height * ClimbPolicy.ChestFraction);
             ClimbRefusal keptRefusal = ClimbRefusal.None;
             foreach (LadderFace candidateFace in faces)
             {
@@ -818,7 +818,7 @@ namespace RenroNor.ConcernedLadders.Runtime
             _laneDepth = plan.Lane;
             _plane = (segment.BackFaceDepth + segment.FrontFaceDepth) * 0.5f;
             _pitch = segment.RungPitch;
-            _gripHeight = clearance.Height * 0.85f;
+            _gripHeight = clearance.Height * ClimbPolicy.GripFraction;
             _hangLowest = ClimbPolicy.LowestHang(run.Bottom.Y, segment.RungPitch * 0.5f, _gripHeight);
             _gait = ClimbGait.Hold;
             // Gravity is recorded here so release can restore it after Hold has turned it off.
@@ -2142,7 +2142,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 }
             }
             // The 0.4 s cooldown keeps a release from being followed at once by a new mount.
-            _cooldown = 0.4f;
+            _cooldown = ClimbPolicy.RemountDelay;
             if (previous != Mode.Off && departure != Departure.External && departure != Departure.Controlled)
             {
                 // Only jump, push and drop record the departure frame used to hold back that
@@ -2299,7 +2299,7 @@ namespace RenroNor.ConcernedLadders.Runtime
             // A jump skill factor of 0.5 multiplies the jump by 1.2.
             float skill = 1f + player.GetSkillFactor(Skills.SkillType.Jump) * 0.4f;
             Vector3 velocity = Vector3.up * (player.m_jumpForce * skill)
-                + direction * ((3.2f + player.m_jumpForceForward) * skill);
+                + direction * ((ClimbPolicy.JumpDepartureSpeed + player.m_jumpForceForward) * skill);
             player.GetSEMan().ApplyStatusEffectJumpMods(ref velocity);
             if (!LadderSegment.Finite(velocity))
             {
