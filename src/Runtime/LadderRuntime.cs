@@ -966,7 +966,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 // climber holds in place with a still pose.
                 if (!GameplayFocus(player) || player.InMinorAction() || BuildAction(player))
                 {
-                    Hold(body.position, seconds, 0f, 1.8f);
+                    Hold(body.position, seconds, 0f, LadderRules.Speed);
                     Present(attached: true);
                     return true;
                 }
@@ -1001,7 +1001,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 // Near the bottom, within 0.5 m and descending, a floor up to 1.05 m below the
                 // body that is not more than 0.75 m below the run bottom becomes the lower limit
                 // instead of the hang.
-                if (speed < 0f && body.position.y <= _run.Bottom.Y + 0.5f
+                if (speed < 0f && body.position.y <= _run.Bottom.Y + LadderRules.BottomExitBand
                     && clearance.TryFloorBelow(body.position, 1.05f, out float lowerSurface)
                     && lowerSurface >= _run.Bottom.Y - TopSurfaceAbove)
                 {
@@ -1033,7 +1033,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                                 _topPlanTimer = TopEntrySightAbove;
                                 if (TryExitTop()) { MoveRoute(delta, seconds); Present(attached: false); return IsClimbing; }
                             }
-                            Hold(body.position, seconds, 0f, 1.8f);
+                            Hold(body.position, seconds, 0f, LadderRules.Speed);
                             Notice(_hatchShut ? HatchClosedNotice : _cellarShut ? CellarClosedNotice
                                  : "$cl_msg_notop");
                             Present(attached: true);
@@ -1042,7 +1042,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                     }
                     if (body.position.y >= _run.Top.Y - 0.03f)
                     {
-                        Hold(body.position, seconds, 0f, 1.8f);
+                        Hold(body.position, seconds, 0f, LadderRules.Speed);
                         Notice(_hatchShut ? HatchClosedNotice : _cellarShut ? CellarClosedNotice
                              : "$cl_msg_notop");
                         Present(attached: true);
@@ -1051,7 +1051,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 }
                 // Descending within 0.5 m of the bottom onto footing with room: step off outward
                 // if possible, otherwise release in place.
-                if (speed < 0f && body.position.y <= _run.Bottom.Y + 0.5f
+                if (speed < 0f && body.position.y <= _run.Bottom.Y + LadderRules.BottomExitBand
                     && clearance.Supported(body.position) && clearance.HasRoom(body.position))
                 {
                     if (TryBottomStepOff()) { MoveRoute(delta, seconds); Present(attached: false); return IsClimbing; }
@@ -1061,7 +1061,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 // The descent stops at the lowest reachable point when there is no footing.
                 if (speed < 0f && body.position.y <= lower + 0.03f)
                 {
-                    Hold(body.position, seconds, 0f, 1.8f);
+                    Hold(body.position, seconds, 0f, LadderRules.Speed);
                     Notice("$cl_msg_nofooting");
                     Present(attached: true);
                     return true;
@@ -1096,7 +1096,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                         _topPlanTimer = TopEntrySightAbove;
                         if (TryExitTop()) { MoveRoute(delta, seconds); Present(attached: false); return IsClimbing; }
                     }
-                    Hold(body.position, seconds, 0f, 1.8f);
+                    Hold(body.position, seconds, 0f, LadderRules.Speed);
                     // A shut hatch or cellar door noted by the top exit is named in place of the
                     // generic blocker.
                     if (speed > 0f && _hatchShut && body.position.y >= _run.Top.Y - TopBlockedBand)
@@ -1121,7 +1121,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 // The pose speed is the vertical speed needed to reach the target this tick; the
                 // velocity cap is at least 1.8 m/s.
                 Hold(target, seconds, (target.y - body.position.y) / seconds,
-                    Mathf.Max(1.8f, ClimbPolicy.SpeedOf(requested)));
+                    Mathf.Max(LadderRules.Speed, ClimbPolicy.SpeedOf(requested)));
                 Present(attached: true);
                 return true;
             }
@@ -1874,11 +1874,11 @@ namespace RenroNor.ConcernedLadders.Runtime
             // Routes of 0.01 m or less, or any mode outside a transfer, move at 1.8 m/s.
             if (seconds <= 0f || _routeLength <= 0.01f)
             {
-                return 1.8f;
+                return LadderRules.Speed;
             }
             // Speed is length over the transfer time; at 0.45 s a 1.2 m route moves at 2.67 m/s,
             // clamped between 0.35 and 6 m/s.
-            return Mathf.Clamp(_routeLength / seconds, 0.35f, seconds <= QuickSeconds ? QuickRouteSpeed : 1.8f);
+            return Mathf.Clamp(_routeLength / seconds, 0.35f, seconds <= QuickSeconds ? QuickRouteSpeed : LadderRules.Speed);
         }
 
         private void BeginRoute(Vector3 start)
@@ -2008,14 +2008,14 @@ namespace RenroNor.ConcernedLadders.Runtime
                 }
                 // A finished mount route switches to climbing and holds this tick.
                 _mode = Mode.Climbing;
-                Hold(body.position, physicsSeconds, 0f, 1.8f);
+                Hold(body.position, physicsSeconds, 0f, LadderRules.Speed);
                 return;
             }
             Vector3 next = Vector3.MoveTowards(body.position, _route[_routeIndex], RouteSpeed() * delta);
             clearance.ClearBlocker();
             if (!clearance.CanMove(body.position, next))
             {
-                Hold(body.position, physicsSeconds, 0f, 1.8f);
+                Hold(body.position, physicsSeconds, 0f, LadderRules.Speed);
                 Refuse(FromBlocker(clearance.LastBlocker), clearance.LastBlocker, clearance.LastBlockerName);
                 return;
             }
@@ -2023,7 +2023,7 @@ namespace RenroNor.ConcernedLadders.Runtime
             // The pose speed takes the sign of the vertical motion, negative only when moving down
             // by more than 1 mm.
             Hold(next, physicsSeconds, next.y < body.position.y - 0.001f ? -speed : speed,
-                Mathf.Max(1.8f, RouteSpeed()));
+                Mathf.Max(LadderRules.Speed, RouteSpeed()));
         }
 
         private void Hold(Vector3 target, float delta, float poseSpeed, float maximumSpeed)
