@@ -696,7 +696,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                         float[] lifts = CellarLadder.TryPanelLift(
                                 Mathf.Max(feet.y, standingLane.y), panel, out float panelTop)
                             ? CellarLadder.Lifts(panelTop)
-                            : new[] { 0.06f, 0.3f };
+                            : new[] { HatchLadder.Lift, HatchLadder.ComfortLift };
                         foreach (float rise in lifts)
                         {
                             // Routes rise above the higher of feet and lane point, so a 0.3 m lift
@@ -1733,7 +1733,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 : float.NegativeInfinity;
             float[] lifts = CellarLadder.TryPanelLift(Mathf.Max(feet.y, floor.y), panel, out float panelTop)
                 ? CellarLadder.Lifts(panelTop)
-                : new[] { 0.06f, 0.3f };
+                : new[] { HatchLadder.Lift, HatchLadder.ComfortLift };
             // Each retreat of 0, 0.25 or 0.5 m is tried with each lift; with no retreat the body
             // rises in place, moves level over the floor and settles onto it, and with a retreat
             // it steps back from the ladder first.
@@ -1944,9 +1944,9 @@ namespace RenroNor.ConcernedLadders.Runtime
             float covered = progress * _routeLength;
             if (covered <= _routeRise)
             {
-                return 0.4f * covered / _routeRise;
+                return ClimbPresentationFrame.RiseShare * covered / _routeRise;
             }
-            return 0.4f + 0.6f * (covered - _routeRise) / (_routeLength - _routeRise);
+            return ClimbPresentationFrame.RiseShare + 0.6f * (covered - _routeRise) / (_routeLength - _routeRise);
         }
 
         private float RouteProgress(Vector3 position)
