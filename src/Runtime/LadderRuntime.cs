@@ -1024,7 +1024,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                     }
                     // Within 1.3 m of the top but more than 0.03 m below it, an upward climb with
                     // no planned exit holds and shows why.
-                    if (body.position.y >= _run.Top.Y - 1.3f)
+                    if (body.position.y >= _run.Top.Y - NoLandingStop)
                     {
                         if (body.position.y < _run.Top.Y - 0.03f)
                         {
@@ -2131,7 +2131,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                     // kinematic, the player is dead, or the body is more than 0.5 m from where the
                     // climb sent it.
                     if (body == null || body.isKinematic || player == null || player.IsDead()
-                        || Vector3.Distance(body.position, _lastControlledPosition) > 0.5f)
+                        || Vector3.Distance(body.position, _lastControlledPosition) > TakeoverDistance)
                     {
                         departure = Departure.External;
                     }
