@@ -920,8 +920,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                 for (int index = 0; index < _segments.Count; index++)
                 {
                     LadderSegment segment = _segments[index];
-                    LadderGeometry _;
-                    if (segment == null || !segment.TryGeometry(out _))
+                    if (segment == null || !segment.TryGeometry(out LadderGeometry _))
                     {
                         countStable = false;
                         break;
@@ -977,7 +976,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                         // During an exit, input back toward the ladder returns to it: forward
                         // input for a bottom exit, backward input for the others, above a 0.15
                         // threshold.
-                        float inward = ((_exitIsBottom ? ReadInput(player) : -ReadInput(player)));
+                        float inward = _exitIsBottom ? ReadInput(player) : -ReadInput(player);
                         if (inward > 0.15f)
                         {
                             ReturnToLadder();
