@@ -214,10 +214,9 @@ namespace RenroNor.ConcernedLadders.Runtime
             if (lid == null) return true;
             // Without a hinge the whole piece counts as None. Colliders under the hinge are Lid;
             // the rest are Frame.
-            int part = lid._hingePart == null ? (int)HatchPart.None :
-                collider.transform.IsChildOf(lid._hingePart) ? (int)HatchPart.Lid : (int)HatchPart.Frame;
-            bool lidOnPointRail = part == (int)HatchPart.Lid && lid.Landing;
-            return HatchLadder.IsLandingSurface((HatchPart)part, lidOnPointRail);
+            HatchPart part = lid._hingePart == null ? HatchPart.None :
+                collider.transform.IsChildOf(lid._hingePart) ? HatchPart.Lid : HatchPart.Frame;
+            return HatchLadder.IsLandingSurface(part, part == HatchPart.Lid && lid.Landing);
         }
 
         private void Apply()
