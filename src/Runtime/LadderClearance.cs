@@ -56,7 +56,7 @@ namespace RenroNor.ConcernedLadders.Runtime
             _centreOffset = capsule.transform.TransformPoint(capsule.center) - player.transform.position;
             // The centre may sit at most 0.05 off the position horizontally. The radius must be
             // within 0.05 to 1 and the height at most 4.
-            if (!LadderRulesFinite(Radius) || !LadderRulesFinite(height) || !LadderSegment.Finite(_centreOffset)
+            if (!Finite(Radius) || !Finite(height) || !LadderSegment.Finite(_centreOffset)
                 || Mathf.Abs(_centreOffset.x) > GroundClearance || Mathf.Abs(_centreOffset.z) > GroundClearance
                 || Radius < GroundClearance || Radius > 1f || height > 4f)
                 throw new System.InvalidOperationException("The player's capsule has unsupported dimensions.");
@@ -96,7 +96,7 @@ namespace RenroNor.ConcernedLadders.Runtime
             float radius = _capsule.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
             float height = Mathf.Max(2f * radius, _capsule.height * Mathf.Abs(scale.y));
             Vector3 centre = _capsule.transform.TransformPoint(_capsule.center) - _player.transform.position;
-            return LadderSegment.Finite(scale) && LadderRulesFinite(radius) && LadderRulesFinite(height)
+            return LadderSegment.Finite(scale) && Finite(radius) && Finite(height)
                 && LadderSegment.Finite(centre) && Vector3.Distance(centre, _centreOffset) < 0.001f
                 && Mathf.Abs(radius - Radius) < 0.001f && Mathf.Abs(height * 0.5f - radius - _halfSegment) < 0.001f;
         }
@@ -331,7 +331,7 @@ namespace RenroNor.ConcernedLadders.Runtime
         /// <summary>
         /// Whether the value is neither NaN nor infinite.
         /// </summary>
-        private static bool LadderRulesFinite(float value)
+        private static bool Finite(float value)
         {
             return !float.IsNaN(value) && !float.IsInfinity(value);
         }
