@@ -184,8 +184,7 @@ namespace RenroNor.ConcernedLadders.Runtime
 
         internal bool SupportedFootprint(Vector3 feet)
         {
-            string ignored;
-            return SupportedFootprint(feet, out ignored);
+            return SupportedFootprint(feet, out _);
         }
 
         /// <summary>
