@@ -97,8 +97,8 @@ namespace RenroNor.ConcernedLadders.Runtime
             if (view == null || !view.IsValid()) return false;
             Vector3 bottom = transform.TransformPoint(LocalBottom);
             Vector3 top = transform.TransformPoint(LocalTop);
-            Vector3 seaward = transform.TransformDirection(LocalOutward);
-            if (!Finite(bottom) || !Finite(top) || !Finite(seaward)) return false;
+            Vector3 outward = transform.TransformDirection(LocalOutward);
+            if (!Finite(bottom) || !Finite(top) || !Finite(outward)) return false;
             // Besides the 2 m height, top and bottom must line up vertically within 0.02, the
             // outward direction must be horizontal, and the back face must lie behind the front
             // face.
@@ -106,12 +106,12 @@ namespace RenroNor.ConcernedLadders.Runtime
             // Only the full-height model is climbable.
             if (height < 1.95f || height > 2.05f ||
                 Math.Abs(top.x - bottom.x) > 0.02f || Math.Abs(top.z - bottom.z) > 0.02f ||
-                Math.Abs(seaward.y) > 0.01f || !LadderRules.Finite(Width) || !LadderRules.Finite(RungPitch) ||
+                Math.Abs(outward.y) > 0.01f || !LadderRules.Finite(Width) || !LadderRules.Finite(RungPitch) ||
                 !LadderRules.Finite(FrontFaceDepth) || FrontFaceDepth < 0f || FrontFaceDepth > 0.5f ||
                 !LadderRules.Finite(BackFaceDepth) || BackFaceDepth < -0.5f || BackFaceDepth >= FrontFaceDepth)
                 return false;
             // The heading is taken from the outward direction's horizontal part only.
-            return LadderGeometry.TryMeasure(Point(bottom), Point(top), ClimbHeading.FromXz(seaward.x, seaward.z), Width, RungPitch, out geometry);
+            return LadderGeometry.TryMeasure(Point(bottom), Point(top), ClimbHeading.FromXz(outward.x, outward.z), Width, RungPitch, out geometry);
         }
 
         /// <summary>
@@ -172,18 +172,18 @@ namespace RenroNor.ConcernedLadders.Runtime
                 // the side.
                 if (feet.y < geometry.Bottom.Y - 1.6f || feet.y > geometry.Top.Y + 0.1f || geometry.SidewaysOffsetOf(point) > 0.25f) continue;
                 float depth = geometry.ReachFrom(point);
-                foreach (LadderFace item in Faces)
+                foreach (LadderFace candidate in Faces)
                 {
-                    float expected = ClimbPolicy.LaneDepth(item, radius, segment.BackFaceDepth, segment.FrontFaceDepth);
+                    float expected = ClimbPolicy.LaneDepth(candidate, radius, segment.BackFaceDepth, segment.FrontFaceDepth);
                     if (Math.Abs(depth - expected) > 0.15f) continue;
                     // The face value sets the sign, so each face is tested against StandingSide
                     // pointing its own way. For a unit forward, at least 0.85 means within about
                     // 32 degrees horizontally.
-                    float outward = -(float)(int)item;
+                    float outward = -(float)(int)candidate;
                     if (forward.x * geometry.StandingSide.X * outward +
                         forward.z * geometry.StandingSide.Z * outward >= 0.85f)
                     {
-                        face = item;
+                        face = candidate;
                         return segment;
                     }
                 }
