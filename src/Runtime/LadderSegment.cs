@@ -122,7 +122,7 @@ namespace RenroNor.ConcernedLadders.Runtime
         {
             measured = new List<WorkerLadderSection>();
             // The same 2048 cap bounds every scan of the registry.
-            if (Registered.Count > 2048) return false;
+            if (Registered.Count > LadderRules.MaximumRegisteredSegments) return false;
             foreach (LadderSegment segment in Registered)
             {
                 if (segment == null || !segment.IsLive) continue;
@@ -138,7 +138,7 @@ namespace RenroNor.ConcernedLadders.Runtime
         {
             // The caller's list is cleared first, so it is empty whenever false is returned.
             segments.Clear(); run = default(LadderGeometry);
-            if (Registered.Count > 2048) return false;
+            if (Registered.Count > LadderRules.MaximumRegisteredSegments) return false;
             List<LadderSample> samples = new List<LadderSample>();
             Dictionary<int, LadderSegment> owners = new Dictionary<int, LadderSegment>();
             foreach (LadderSegment segment in Registered)
@@ -162,7 +162,7 @@ namespace RenroNor.ConcernedLadders.Runtime
         internal static LadderSegment FindLane(Vector3 feet, Vector3 forward, float radius, out LadderFace face)
         {
             face = LadderFace.Front;
-            if (!Finite(feet) || !Finite(forward) || !LadderRules.Finite(radius) || radius < 0.05f || radius > 1f || Registered.Count > 2048) return null;
+            if (!Finite(feet) || !Finite(forward) || !LadderRules.Finite(radius) || radius < 0.05f || radius > 1f || Registered.Count > LadderRules.MaximumRegisteredSegments) return null;
             ClimbPoint point = Point(feet);
             foreach (LadderSegment segment in Registered)
             {
@@ -197,7 +197,7 @@ namespace RenroNor.ConcernedLadders.Runtime
         internal static LadderSegment FindStackPartner(Vector3 ghostBottom, Vector3 ghostTop, float tolerance, out bool above)
         {
             above = false;
-            if (!Finite(ghostBottom) || !Finite(ghostTop) || Registered.Count > 2048) return null;
+            if (!Finite(ghostBottom) || !Finite(ghostTop) || Registered.Count > LadderRules.MaximumRegisteredSegments) return null;
             LadderSegment best = null;
             foreach (LadderSegment segment in Registered)
             {
@@ -222,7 +222,7 @@ namespace RenroNor.ConcernedLadders.Runtime
         // Returns a live section whose bottom lies within `tolerance` of the given point.
         internal static LadderSegment FindOverlapping(Vector3 bottom, float tolerance)
         {
-            if (!Finite(bottom) || Registered.Count > 2048) return null;
+            if (!Finite(bottom) || Registered.Count > LadderRules.MaximumRegisteredSegments) return null;
             foreach (LadderSegment segment in Registered)
             {
                 if (segment == null || !segment.IsLive) continue;
