@@ -1079,7 +1079,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
             actor.Fit.Sample(limb, fit / actor.Rig.Reach[limb], root, pelvis, frame, outward);
             // A goal more than 1% beyond the chain length is skipped entirely, not stretched.
             // Within reach, the weight fades between FadeFrom and 1.01 of the chain length.
-            if (fit > actor.Rig.Reach[limb] * 1.01f)
+            if (fit > actor.Rig.Reach[limb] * ClimbTuning.ReachLimit)
             {
                 actor.Fit.Skip(limb, trimmed);
                 record.Skipped = true;
@@ -1087,7 +1087,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
                 continue;
             }
 
-            contactWeight *= 1f - Smooth01((fit / actor.Rig.Reach[limb] - ClimbTuning.FadeFrom) / (1.01f - ClimbTuning.FadeFrom));
+            contactWeight *= 1f - Smooth01((fit / actor.Rig.Reach[limb] - ClimbTuning.FadeFrom) / (ClimbTuning.ReachLimit - ClimbTuning.FadeFrom));
             record.Effective = contactWeight;
             actor.Record[limb] = record;
             actor.Lease.GoalInIK(animator, limb, grip, goalRotation, contactWeight);
