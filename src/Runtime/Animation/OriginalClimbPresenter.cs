@@ -516,22 +516,22 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
         // Limb 2 is the left foot and limb 3 the right, matching the order hands 0 and 1, then
         // feet 2 and 3.
         bool left = limb == 2;
-        Transform pelvis = animator.GetBoneTransform(left ? HumanBodyBones.LeftUpperLeg : HumanBodyBones.RightUpperLeg);
+        Transform hip = animator.GetBoneTransform(left ? HumanBodyBones.LeftUpperLeg : HumanBodyBones.RightUpperLeg);
         Transform knee = animator.GetBoneTransform(left ? HumanBodyBones.LeftLowerLeg : HumanBodyBones.RightLowerLeg);
         Transform ankle = animator.GetBoneTransform(left ? HumanBodyBones.LeftFoot : HumanBodyBones.RightFoot);
-        if (pelvis == null || knee == null || ankle == null)
+        if (hip == null || knee == null || ankle == null)
         {
             return;
         }
 
-        Vector3 pelvisAnkle = ankle.position - pelvis.position;
+        Vector3 hipAnkle = ankle.position - hip.position;
         // The knee is projected onto the hip to ankle line, clamped within it. The offset from
         // that point gives sideways and toward-the-ladder knee bend. Left legs flip sign so that
         // outward reads the same on both sides.
-        float t = pelvisAnkle.sqrMagnitude > 0.000001f
-            ? Mathf.Clamp01(Vector3.Dot(knee.position - pelvis.position, pelvisAnkle) / pelvisAnkle.sqrMagnitude)
+        float t = hipAnkle.sqrMagnitude > 0.000001f
+            ? Mathf.Clamp01(Vector3.Dot(knee.position - hip.position, hipAnkle) / hipAnkle.sqrMagnitude)
             : 0f;
-        Vector3 off = knee.position - (pelvis.position + pelvisAnkle * t);
+        Vector3 off = knee.position - (hip.position + hipAnkle * t);
         Vector3 toSurface = -outward;
         Vector3 visual = Vector3.Cross(Vector3.up, toSurface);
         sideways = Vector3.Dot(off, visual) * (left ? -1f : 1f);
