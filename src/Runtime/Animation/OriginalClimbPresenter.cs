@@ -533,8 +533,8 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
             : 0f;
         Vector3 off = knee.position - (hip.position + hipAnkle * t);
         Vector3 toSurface = -outward;
-        Vector3 visual = Vector3.Cross(Vector3.up, toSurface);
-        sideways = Vector3.Dot(off, visual) * (left ? -1f : 1f);
+        Vector3 right = Vector3.Cross(Vector3.up, toSurface);
+        sideways = Vector3.Dot(off, right) * (left ? -1f : 1f);
         toward = Vector3.Dot(off, toSurface);
     }
 
@@ -751,7 +751,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
         // the other way.
         outward *= (int)frame.Face;
         Vector3 toward = -outward;
-        Vector3 visual = Vector3.Cross(Vector3.up, toward);
+        Vector3 right = Vector3.Cross(Vector3.up, toward);
         Vector3 pelvis = binding.Player.transform.position;
         NativeActionParts nativeParts = frame.NativeAction;
         NativeKind nativeKind = NativeActionNow(animator);
@@ -839,7 +839,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
         Vector3 target = pelvis +
                          Vector3.up * (binding.PelvisHeight - ClimbTuning.PelvisDrop + bodyGait * bodyUp + actionUp) +
                          toward * (ClimbTuning.PelvisToward + bodyGait * bodyToward + actionToward) +
-                         visual * (ClimbTuning.SwayShift * sway);
+                         right * (ClimbTuning.SwayShift * sway);
         Quaternion rotation =
             Quaternion.LookRotation(toward, Vector3.up) *
             Quaternion.AngleAxis(lean, Vector3.right) *
@@ -856,7 +856,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
         cross.y = 0f;
         if (cross.sqrMagnitude > 0.0001f)
         {
-            rotation = Quaternion.AngleAxis(Mathf.Clamp(Vector3.SignedAngle(cross, visual, Vector3.up), -40f, 40f) *
+            rotation = Quaternion.AngleAxis(Mathf.Clamp(Vector3.SignedAngle(cross, right, Vector3.up), -40f, 40f) *
                 ClimbTuning.SquareHips, Vector3.up) * rotation;
         }
         target = target + rotation * binding.BodyFromPelvis;
@@ -879,7 +879,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
             nativeShoulders.y = 0f;
             if (squareLink != null && squareLink.parent != null && nativeShoulders.sqrMagnitude > 0.0001f)
             {
-                float twist = Mathf.Clamp(Vector3.SignedAngle(nativeShoulders, visual, Vector3.up), -40f, 40f) *
+                float twist = Mathf.Clamp(Vector3.SignedAngle(nativeShoulders, right, Vector3.up), -40f, 40f) *
                     ClimbTuning.SquareChest * bodyWeight;
                 Quaternion parent = squareLink.rotation;
                 Quaternion squared = Quaternion.AngleAxis(twist, Vector3.up) * parent;
@@ -952,7 +952,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
             if (contact.Swing > 0f)
             {
                 actor.Gait.Arc(limb, contact.Swing, out float advance, out float placementLift, out float arcLift);
-                surface += visual * (side * advance) +
+                surface += right * (side * advance) +
                            outward * placementLift +
                            Vector3.up * arcLift;
             }
@@ -997,7 +997,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
                     }
                     else if (action.Kind == TransitionKind.TopEntry)
                     {
-                        maintained = new Vector3(pelvis.x, from.y, pelvis.z) + visual * (side * ClimbTuning.FootSpan);
+                        maintained = new Vector3(pelvis.x, from.y, pelvis.z) + right * (side * ClimbTuning.FootSpan);
                     }
                     else if (action.Kind == TransitionKind.TopExit)
                     {
@@ -1015,7 +1015,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
                     surface = Vector3.Lerp(surface, maintained, reach);
                 }
 
-                surface += visual * (side * action.ArcAt(limb, progress, 0)) +
+                surface += right * (side * action.ArcAt(limb, progress, 0)) +
                            outward * action.ArcAt(limb, progress, 1) +
                            Vector3.up * action.ArcAt(limb, progress, 2);
             }
@@ -1099,11 +1099,11 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
             }
 
             Vector3 elbow = hand
-                ? root + outward * ClimbTuning.ElbowOut + visual * (side * ClimbTuning.ElbowSide) - Vector3.up * ClimbTuning.ElbowDown
-                : root + toward * ClimbTuning.KneeToward + visual * (side * ClimbTuning.KneeSide) - Vector3.up * ClimbTuning.KneeDown;
+                ? root + outward * ClimbTuning.ElbowOut + right * (side * ClimbTuning.ElbowSide) - Vector3.up * ClimbTuning.ElbowDown
+                : root + toward * ClimbTuning.KneeToward + right * (side * ClimbTuning.KneeSide) - Vector3.up * ClimbTuning.KneeDown;
             if (!hand && !actor.Gait.Descending && ClimbTuning.KneeMidAscent > 0f)
             {
-                Vector3 midAscent = (root + grip) * 0.5f + toward * ClimbTuning.KneeAhead + visual * (side * ClimbTuning.KneeSide);
+                Vector3 midAscent = (root + grip) * 0.5f + toward * ClimbTuning.KneeAhead + right * (side * ClimbTuning.KneeSide);
                 elbow = Vector3.Lerp(elbow, midAscent, ClimbTuning.KneeMidAscent);
             }
 
