@@ -873,22 +873,21 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
         // so that reach is measured from where the shoulders will be.
         if (ClimbTuning.SquareChest > 0f && bodyWeight > 0f)
         {
-            Transform squareLink = animator.GetBoneTransform(HumanBodyBones.Chest);
+            Transform chest = animator.GetBoneTransform(HumanBodyBones.Chest);
             Vector3 nativeShoulders =
                 posedTurn * (binding.Roots[1].position - binding.Roots[0].position);
             nativeShoulders.y = 0f;
-            if (squareLink != null && squareLink.parent != null && nativeShoulders.sqrMagnitude > 0.0001f)
+            if (chest != null && chest.parent != null && nativeShoulders.sqrMagnitude > 0.0001f)
             {
                 float twist = Mathf.Clamp(Vector3.SignedAngle(nativeShoulders, right, Vector3.up), -40f, 40f) *
                     ClimbTuning.SquareChest * bodyWeight;
-                Quaternion parent = squareLink.rotation;
-                Quaternion squared = Quaternion.AngleAxis(twist, Vector3.up) * parent;
+                Quaternion squared = Quaternion.AngleAxis(twist, Vector3.up) * chest.rotation;
                 animator.SetBoneLocalRotation(
                     HumanBodyBones.Chest,
-                    Quaternion.Inverse(squareLink.parent.rotation) * squared);
+                    Quaternion.Inverse(chest.parent.rotation) * squared);
                 actor.ChestTwist = twist;
                 initialChestTwist = twist;
-                twistPivot = posedBody + posedTurn * (squareLink.position - nativeBody);
+                twistPivot = posedBody + posedTurn * (chest.position - nativeBody);
             }
         }
 
