@@ -1026,29 +1026,29 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
 
             // Reach turns the grip from facing the ladder toward the transition direction. At full
             // reach, hand fingers pitch to 90 degrees.
-            Vector3 descendingGrip = Vector3.Slerp(toward, facing, reach);
+            Vector3 gripToward = Vector3.Slerp(toward, facing, reach);
             Quaternion goalRotation;
             Vector3 grip;
             if (hand)
             {
-                grip = GripGoal(surface, descendingGrip, Mathf.Lerp(ClimbTuning.HandFingerPitch, 90f, reach), out goalRotation);
+                grip = GripGoal(surface, gripToward, Mathf.Lerp(ClimbTuning.HandFingerPitch, 90f, reach), out goalRotation);
             }
             else
             {
-                goalRotation = Quaternion.LookRotation(descendingGrip, Vector3.up);
-                grip = surface - descendingGrip * ClimbTuning.FootBallForward + Vector3.up * ClimbTuning.FootAnkleHeight;
+                goalRotation = Quaternion.LookRotation(gripToward, Vector3.up);
+                grip = surface - gripToward * ClimbTuning.FootBallForward + Vector3.up * ClimbTuning.FootAnkleHeight;
             }
 
             float fit = Vector3.Distance(root, grip);
             bool keptAnchor = contact.Planted;
             // Only plain climbing contacts at full weight count as planted for fit statistics.
             // Transitions, rails, slides and fades do not.
-            bool trimmed = keptAnchor && action is null && railBlend <= 0f && actor.SlideBlend <= 0f && contactWeight >= 0.999f;
+            bool planted = keptAnchor && action is null && railBlend <= 0f && actor.SlideBlend <= 0f && contactWeight >= 0.999f;
             ContactRecord record = new()
             {
                 Has = true,
                 Target = surface,
-                Planted = trimmed,
+                Planted = planted,
                 Requested = contactWeight,
                 Ratio = fit / actor.Rig.Reach[limb],
                 Root = root,
@@ -1080,7 +1080,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
             // Within reach, the weight fades between FadeFrom and 1.01 of the chain length.
             if (fit > actor.Rig.Reach[limb] * ClimbTuning.ReachLimit)
             {
-                actor.Fit.Skip(limb, trimmed);
+                actor.Fit.Skip(limb, planted);
                 record.Skipped = true;
                 actor.Record[limb] = record;
                 continue;
@@ -1097,18 +1097,18 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
                 actor.LastPivot[limb] = grip;
             }
 
-            Vector3 elbow = hand
+            Vector3 bendHint = hand
                 ? root + outward * ClimbTuning.ElbowOut + right * (side * ClimbTuning.ElbowSide) - Vector3.up * ClimbTuning.ElbowDown
                 : root + toward * ClimbTuning.KneeToward + right * (side * ClimbTuning.KneeSide) - Vector3.up * ClimbTuning.KneeDown;
             if (!hand && !actor.Gait.Descending && ClimbTuning.KneeMidAscent > 0f)
             {
                 Vector3 midAscent = (root + grip) * 0.5f + toward * ClimbTuning.KneeAhead + right * (side * ClimbTuning.KneeSide);
-                elbow = Vector3.Lerp(elbow, midAscent, ClimbTuning.KneeMidAscent);
+                bendHint = Vector3.Lerp(bendHint, midAscent, ClimbTuning.KneeMidAscent);
             }
 
             // The bend hint runs at three quarters of the goal weight. While climbing up, the knee
             // hint is pulled toward a point ahead of the middle of the leg.
-            actor.Lease.HintInIK(animator, limb, elbow, contactWeight * 0.75f);
+            actor.Lease.HintInIK(animator, limb, bendHint, contactWeight * 0.75f);
         }
 
         actor.Fit.Report(this, Time.time, false);
