@@ -1040,10 +1040,9 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
             }
 
             float fit = Vector3.Distance(root, grip);
-            bool keptAnchor = contact.Planted;
             // Only plain climbing contacts at full weight count as planted for fit statistics.
             // Transitions, rails, slides and fades do not.
-            bool planted = keptAnchor && action is null && railBlend <= 0f && actor.SlideBlend <= 0f && contactWeight >= 0.999f;
+            bool planted = contact.Planted && action is null && railBlend <= 0f && actor.SlideBlend <= 0f && contactWeight >= 0.999f;
             ContactRecord record = new()
             {
                 Has = true,
