@@ -353,7 +353,7 @@ internal sealed class OriginalClimbPresenter : IClimbPresenter, IDisposable
         _ = reason;
         foreach (Actor actor in _actors.Values)
         {
-            if ((player is null || ReferenceEquals(actor.Rig.Player, player)))
+            if (player is null || ReferenceEquals(actor.Rig.Player, player))
             {
                 if (actor.Active)
                 {
