@@ -80,10 +80,10 @@ namespace RenroNor.ConcernedLadders.Runtime.Animation
             // and CharacterAnimEvent must qualify.
             foreach (Animator candidate in player.GetComponentsInChildren<Animator>(true))
             {
-                CharacterAnimEvent e = candidate.GetComponent<CharacterAnimEvent>();
-                if (e == null || !candidate.isHuman || candidate.avatar == null || !candidate.avatar.isValid) continue;
+                CharacterAnimEvent candidateEvents = candidate.GetComponent<CharacterAnimEvent>();
+                if (candidateEvents == null || !candidate.isHuman || candidate.avatar == null || !candidate.avatar.isValid) continue;
                 if (animator != null) throw new InvalidOperationException("Multiple native humanoid Animators; explicit binding is required.");
-                animator = candidate; events = e;
+                animator = candidate; events = candidateEvents;
             }
             if (animator == null || events == null || animator.runtimeAnimatorController == null) throw new InvalidOperationException("No valid native player humanoid/controller was found.");
             return new OriginalRigBinding(player, animator, events);
