@@ -1018,7 +1018,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                     {
                         // The timer is reset to 0.2 s, so exit planning near the top runs at most
                         // five times a second.
-                        _topPlanTimer = TopEntrySightAbove;
+                        _topPlanTimer = 0.2f;
                         if (TryExitTop()) { MoveRoute(delta, seconds); Present(attached: false); return IsClimbing; }
                     }
                     // Within 1.3 m of the top but more than 0.03 m below it, an upward climb with
@@ -1029,7 +1029,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                         {
                             if (_topPlanTimer <= 0f)
                             {
-                                _topPlanTimer = TopEntrySightAbove;
+                                _topPlanTimer = 0.2f;
                                 if (TryExitTop()) { MoveRoute(delta, seconds); Present(attached: false); return IsClimbing; }
                             }
                             Hold(body.position, seconds, 0f, LadderRules.Speed);
@@ -1092,7 +1092,7 @@ namespace RenroNor.ConcernedLadders.Runtime
                     if (speed > 0f && body.position.y >= _run.Top.Y - TopBlockedBand
                         && _topPlanTimer <= 0f)
                     {
-                        _topPlanTimer = TopEntrySightAbove;
+                        _topPlanTimer = 0.2f;
                         if (TryExitTop()) { MoveRoute(delta, seconds); Present(attached: false); return IsClimbing; }
                     }
                     Hold(body.position, seconds, 0f, LadderRules.Speed);
